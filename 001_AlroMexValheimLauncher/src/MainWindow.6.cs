@@ -1,0 +1,258 @@
+/*
+ * Builds the main window's control tree in code and holds helpers for a visual test run of the
+ * world-settings page. Test helpers find controls on the current page by automation id or button
+ * label, record each result through Check into a shared list, and save screenshots at fixed sizes.
+ * The world-settings run drives real control events, then reloads the draft and navigates normally
+ * so later checks see the live page. The firewall routine closes any dialog, applies UDP rules
+ * through the runner and reports success or cancellation in a new dialog.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using AlroMex.ValheimLauncher.Core;
+using AlroMex.ValheimLauncher.Models;
+using SysPath = System.Windows.Shapes.Path;
+
+namespace AlroMex.ValheimLauncher;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Sidebar and main area share a two-column grid whose first column sizes to the sidebar. Toast
+    /// and Modal span both columns and are added last, so with equal z-index they draw over
+    /// everything added before them.
+    /// </summary>
+    public void InitializeComponent()
+    {
+        PreviewKeyDown += Window_KeyDown;
+
+        DesignRoot = new Grid();
+        DesignRoot.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        DesignRoot.ColumnDefinitions.Add(new ColumnDefinition());
+
+        var sidebar = new StackPanel();
+        VersionLabel = new TextBlock();
+        EditionLabel = new TextBlock();
+        NavigationPanel = new StackPanel();
+        sidebar.Children.Add(VersionLabel);
+        sidebar.Children.Add(EditionLabel);
+        sidebar.Children.Add(NavigationPanel);
+
+        var titleBar = new Grid();
+        titleBar.MouseLeftButtonDown += TitleBar_Drag;
+        var windowButtons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        var minimizeButton = new Button();
+        minimizeButton.Click += Minimize_Click;
+        var closeButton = new Button();
+        closeButton.Click += Close_Click;
+        windowButtons.Children.Add(minimizeButton);
+        windowButtons.Children.Add(closeButton);
+        titleBar.Children.Add(windowButtons);
+
+        MembershipCards = new Grid();
+        ProActivationCard = new Border();
+        ProActivationTitleText = new TextBlock();
+        ProActivationDescriptionText = new TextBlock();
+        ProActivationButtonText = new TextBlock();
+        ActivateProButton = new Button { Content = ProActivationButtonText };
+        ActivateProButton.Click += Activation_Click;
+        ProCodePlaceholderButton = new Button();
+        ProCodePlaceholderButton.Click += ProCode_Click;
+        var activationContent = new StackPanel();
+        activationContent.Children.Add(ProActivationTitleText);
+        activationContent.Children.Add(ProActivationDescriptionText);
+        activationContent.Children.Add(ActivateProButton);
+        activationContent.Children.Add(ProCodePlaceholderButton);
+        ProActivationCard.Child = activationContent;
+        ProPurchaseCard = new Border();
+        PurchaseProButton = new Button();
+        PurchaseProButton.Click += Membership_Click;
+        ProPurchaseCard.Child = PurchaseProButton;
+        MembershipCards.Children.Add(ProActivationCard);
+        MembershipCards.Children.Add(ProPurchaseCard);
+        sidebar.Children.Add(MembershipCards);
+        DesignRoot.Children.Add(sidebar);
+
+        var main = new DockPanel();
+        Grid.SetColumn(main, 1);
+        DockPanel.SetDock(titleBar, Dock.Top);
+        main.Children.Add(titleBar);
+        var header = new StackPanel();
+        PageTitle = new TextBlock();
+        PageModeLabel = new TextBlock();
+        PageSubtitle = new TextBlock();
+        PageActions = new StackPanel { Orientation = Orientation.Horizontal };
+        header.Children.Add(PageTitle);
+        header.Children.Add(PageModeLabel);
+        header.Children.Add(PageSubtitle);
+        header.Children.Add(PageActions);
+        DockPanel.SetDock(header, Dock.Top);
+        main.Children.Add(header);
+        FooterStatus = new TextBlock();
+        DockPanel.SetDock(FooterStatus, Dock.Bottom);
+        main.Children.Add(FooterStatus);
+        PageHost = new ContentControl();
+        PageScroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = PageHost };
+        main.Children.Add(PageScroller);
+        DesignRoot.Children.Add(main);
+
+        ToastText = new TextBlock();
+        Toast = new Border { Child = ToastText, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom };
+        Grid.SetColumnSpan(Toast, 2);
+        DesignRoot.Children.Add(Toast);
+
+        Modal = new Grid { Visibility = Visibility.Collapsed };
+        Grid.SetColumnSpan(Modal, 2);
+        ModalCard = new Border { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        var modalContent = new StackPanel();
+        ModalEditionLabel = new TextBlock();
+        ModalTitle = new TextBlock();
+        ModalDescription = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        ModalBody = new ContentControl();
+        ModalButtons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        modalContent.Children.Add(ModalEditionLabel);
+        modalContent.Children.Add(ModalTitle);
+        modalContent.Children.Add(ModalDescription);
+        modalContent.Children.Add(ModalBody);
+        modalContent.Children.Add(ModalButtons);
+        ModalCard.Child = modalContent;
+        Modal.Children.Add(ModalCard);
+        DesignRoot.Children.Add(Modal);
+
+        Content = DesignRoot;
+    }
+
+    private void CaptureWorldOptions(string directory, List<string> checks)
+    {
+        // The screen is built in live mode first, then replaced with LiveModifiers so the check
+        // runs against the editable controls; the toast is hidden so it does not appear in
+        // captures.
+        Navigate("modifiers");
+        Toast.Visibility = Visibility.Collapsed;
+        PageHost.Content = LiveModifiers(); PageModeLabel.Text = "UI CHECK";
+        UpdateLayout();
+        Check(Descendants<ComboBox>(PageHost).Count() == 6 && Descendants<CheckBox>(PageHost).Count() == 5, "World UI: seven presets, five modifier selectors and five rules including fire", checks);
+        Check(((CollectionView)field<ComboBox>("field-preset").Items).Count == 7 && field<Expander>("advanced-world-options").IsExpanded, "World UI: advanced settings start expanded", checks);
+        // Each capture uses an explicit pixel size; the 1366x768 shot checks that the expanded
+        // section still fits a smaller window.
+        SaveCapture(Path.Combine(directory, "world-options.png"), 1672, 941);
+        Check(PageScroller.ScrollableHeight > 0 && field<Expander>("advanced-world-options").IsExpanded,
+            "World UI: expanded advanced settings are accessible by scrolling", checks);
+        SaveCapture(Path.Combine(directory, "world-options-1366x768.png"), 1366, 768);
+        field<ComboBox>("field-preset").SelectedValue = "Immersive";
+        UpdateLayout();
+        Check(field<CheckBox>("toggle-fire").IsChecked == true && field<CheckBox>("toggle-nomap").IsChecked == true && ((WorldChoice)field<ComboBox>("field-portals").SelectedItem).Label.Contains("포탈 사용 안 함"), "World UI: Immersive displays inherited fire, map and portal settings", checks);
+        field<CheckBox>("toggle-fire").IsChecked = false; field<CheckBox>("toggle-nomap").IsChecked = false; field<ComboBox>("field-portals").SelectedValue = "default"; UpdateLayout();
+        // After fire, map and portals are reset by setting the controls, resolving the draft must
+        // yield no keys, proving the control events update the draft.
+        Check(!WorldOptions.Resolve(Draft(), true).Keys.Any(), "World UI: actual toggle and selector events remove inherited rules", checks);
+        field<Expander>("advanced-world-options").IsExpanded = true; UpdateLayout();
+        Check(Descendants<TextBox>(PageHost).Count() == 17, "World UI: all 17 advanced fields render", checks);
+        field<TextBox>("field-rate.playerdamage").Text = "1.25"; field<TextBox>("field-rate.eventrate").Text = "0";
+        // Multipliers are stored as percentages, so "1.25" resolves to "125" and "0" stays "0".
+        Check(WorldOptions.Resolve(Draft(), true).Keys["playerdamage"] == "125" && WorldOptions.Resolve(Draft(), true).Keys["eventrate"] == "0", "World UI: edited multipliers generate server percentages", checks);
+        // TranslatePoint gives the expander's top relative to PageHost, so scrolling to that Y
+        // puts the section at the top of the viewport.
+        PageScroller.ScrollToVerticalOffset(field<Expander>("advanced-world-options").TranslatePoint(new Point(), PageHost).Y);
+        UpdateLayout();
+        SaveCapture(Path.Combine(directory, "world-options-advanced.png"), 1672, 941);
+        PageScroller.ScrollToBottom(); UpdateLayout();
+        SaveCapture(Path.Combine(directory, "world-options-advanced-bottom.png"), 1672, 941);
+        field<TextBox>("field-rate.worldlevel").Text = "1.5"; UpdateLayout();
+        Check(field<TextBlock>("world-validation").Text.Contains("정수"), "World UI: invalid world level shows a validation error", checks);
+        field<Button>("reset-world-rates").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); UpdateLayout();
+        Check(!state.Values.Keys.Any(k => k.StartsWith("rate.")) && field<Expander>("advanced-world-options").IsExpanded,
+            "World UI: advanced reset clears rates and keeps the section open", checks);
+        field<TextBox>("field-rate.playerdamage").Text = "2";
+        // SaveDraft must refuse with ProLicenseRequiredException; if it returns, the
+        // InvalidOperationException escapes and the run fails.
+        try
+        {
+            R.SaveDraft(new Dictionary<string, string>(state.Values), new Dictionary<string, bool>(state.Flags));
+            throw new InvalidOperationException("QA renderer granted PRO access");
+        }
+        catch (ProLicenseRequiredException)
+        {
+            Check(!R.LicenseActive, "World UI: visual QA cannot save PRO options or activate a license", checks);
+        }
+        // Reloading the draft discards the "2" typed above before normal navigation is checked.
+        LoadDraft();
+        PageModeLabel.Text = "LIVE"; Navigate("modifiers"); UpdateLayout();
+        Check(!Descendants<ComboBox>(PageHost).Any() && PageActions.Children.Count == 0 &&
+            Descendants<TextBlock>(PageHost).Any(t => t.Text == "PRO 인증 후 사용할 수 있습니다"),
+            "World UI: normal navigation still enforces the PRO lock", checks);
+        advancedWorldExpanded = true;
+    }
+
+    private TextBox LogOutput() => Descendants<TextBox>(PageHost).Single(t => AutomationProperties.GetAutomationId(t) == "live-log-output");
+    private CheckBox FollowLogs() => Descendants<CheckBox>(PageHost).Single(t => AutomationProperties.GetAutomationId(t) == "follow-live-logs");
+    private async Task RefreshLiveAndStablizeAsync()
+    {
+        RefreshLive(); UpdateLayout();
+        // Awaiting an empty delegate at ApplicationIdle lets queued dispatcher work finish before
+        // the second layout pass.
+        await Dispatcher.InvokeAsync(delegate { }, DispatcherPriority.ApplicationIdle); UpdateLayout();
+    }
+    /// <summary>
+    /// Allows two pixels of slack: with extent 1000 and viewport 200, any offset of 798 or more
+    /// counts as the bottom.
+    /// </summary>
+    private bool AtLogBottom() => LogOutput().VerticalOffset >= LogOutput().ExtentHeight - LogOutput().ViewportHeight - 2;
+
+    private void ToastOut(object b, EventArgs c) { Toast.Visibility = Visibility.Collapsed; toastTimer.Stop(); }
+    private void ToastTimerReset(object b, EventArgs c) { toastTimer.Stop(); }
+
+    /// <summary>
+    /// Single throws when no control or more than one control carries the id, so a missing or
+    /// duplicated id fails the check run.
+    /// </summary>
+    private TControl field<TControl>(string id) where TControl : FrameworkElement => Descendants<TControl>(PageHost).Single(c => AutomationProperties.GetAutomationId(c) == id);
+    /// <summary>
+    /// Matches on the button's Content text, so it finds only buttons whose content converts to
+    /// exactly this label.
+    /// </summary>
+    private Button action(string label) => Descendants<Button>(PageHost).Single(c => c.Content?.ToString() == label);
+    private T field<T>(string id, ref bool b) where T : FrameworkElement => Descendants<T>(PageHost).Single(c => AutomationProperties.GetAutomationId(c) == id);
+    private void Guard(string label, List<string> checks)
+    {
+        // Passes only when the modal is open with the running-server warning text; the dialog is
+        // closed either way so the next step starts clean.
+        Check(Modal.Visibility == Visibility.Visible && ModalDescription.Text == "해당 옵션 조정을 위해서는 동작 중인 서버를 먼저 종료해주세요.", "Edit guard: " + label, checks);
+        HideDialog();
+    }
+
+    private async Task ConfigureFirewallAsync(ServerProfile profile)
+    {
+        HideDialog();
+        try
+        {
+            // These settings only supply the port text for the log and dialog; the service itself
+            // is given the profile.
+            var settings = FirewallSettings.FromProfile(profile) with { Enabled = true };
+            // Cancellation reaches the catch below and shows a deferral dialog; any other
+            // exception leaves this method.
+            await R.ExecuteAsync("UDP 방화벽 설정", ct => FirewallService.ConfigureAsync(Environment.ProcessPath!, profile, ct));
+            R.Server.AddLog("INFO", $"Windows 방화벽 UDP 허용 규칙 적용: {settings.Ports}");
+            ShowDialog("UDP 방화벽 설정 완료", $"서버 프로그램의 UDP {settings.Ports} 허용 규칙을 확인했습니다.",
+                Info("서버를 시작한 뒤 친구의 실제 접속으로 확인해 주세요. 다른 차단 규칙이나 보안 프로그램의 정책은 별도로 적용될 수 있습니다.", false), "확인");
+        }
+        catch (OperationCanceledException)
+        {
+            ShowDialog("방화벽 설정 보류", "서버 설치는 유지됩니다. 설치 · 업데이트 화면에서 다시 시도할 수 있습니다.", null, "확인");
+        }
+    }
+
+    private record StatusScene(string Art, string Title, string Hint, string Symbol, bool Busy = false);
+}
