@@ -158,7 +158,7 @@ public sealed class ServerController : IAsyncDisposable
             var response = await ProcessTools.RunAsync(signalHelper, ["--signal-stop", target.Id.ToString(), target.StartTime.ToUniversalTime().Ticks.ToString()], Path.GetDirectoryName(signalHelper), null, ct);
             // A nonzero result fails the stop instead of killing the process, because a forced
             // kill could leave world files half-written.
-            if (response.Code != 0) throw new IOException("서버에 안전 종료 신호를 보내지 못했습니다. 강제 종료 대신 로그와 프로세스를 확인하세요.");
+            if (response.ExitCode != 0) throw new IOException("서버에 안전 종료 신호를 보내지 못했습니다. 강제 종료 대신 로그와 프로세스를 확인하세요.");
             var limit = waitTimeout ?? TimeSpan.FromSeconds(90);
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(limit);

@@ -277,7 +277,7 @@ public sealed class LauncherRuntime : IAsyncDisposable
             var snapshot = Path.Combine(snapshotRoot, DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss") + "-" + Profile.Id.ToString("N"));
             await SteamInstaller.CopyProgramAsync(Profile.PathValue("install"), snapshot, token);
             SafeFiles.AtomicText(Path.Combine(snapshot, "t2-snapshot.json"), JsonSerializer.Serialize(new
-            { profileId = Profile.Id, previousBuild = SteamInstaller.InstalledBuild(Profile.PathValue("install")), at = DateTimeOffset.Now }));
+            { profileId = Profile.Id, build = SteamInstaller.InstalledBuild(Profile.PathValue("install")), created = DateTimeOffset.Now }));
         }
         await Installer.InstallAsync(Profile.Clone(), Log, token);
         if (resume) await Server.StartAsync(Profile.Clone(), token);
