@@ -43,7 +43,7 @@ public sealed class ServerProfile
 
     /// <summary>
     /// A fresh profile that passes validation: crossplay on, the server installed in root/server,
-    /// world and log data following the install folder (t2-data), and backups kept per profile
+    /// world and log data following the install folder (t2-data/<id>), and backups kept per profile
     /// under root/backups.
     /// </summary>
     public static ServerProfile Create(string root, string label)

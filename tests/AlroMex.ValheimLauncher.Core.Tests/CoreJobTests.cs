@@ -175,8 +175,8 @@ public sealed class CoreJobTests
 
         await runtime.SaveDraftAsync(new(runtime.Profile.Values) { ["install"] = moved }, new(runtime.Profile.Flags));
 
-        Assert.Equal(Path.Combine(moved, "t2-data", "worlds"), runtime.Profile.PathValue("savedir"));
-        Assert.Equal("world", File.ReadAllText(Path.Combine(moved, "t2-data", "worlds", "worlds_local", "Dedicated.db")));
+        Assert.Equal(Path.Combine(moved, "t2-data", runtime.Profile.Id.ToString("N"), "worlds"), runtime.Profile.PathValue("savedir"));
+        Assert.Equal("world", File.ReadAllText(Path.Combine(moved, "t2-data", runtime.Profile.Id.ToString("N"), "worlds", "worlds_local", "Dedicated.db")));
         Assert.Equal("world", File.ReadAllText(oldWorld));
         Assert.Equal(moved, new ConfigurationStore(temp.Path).Load().Active.Get("install"));
     }
