@@ -2,8 +2,8 @@
  * Builds the mods page of the main window and the dialogs it opens. The page holds a summary card
  * with an install guide, a searchable and filterable list of registered mod packages, a list of
  * mod settings files, and modpack and bulk tools. The UI parts only read R.Mods and R.Profile to
- * decide what to show. Every change to mods is handed to R.MutateProAsync or
- * R.MutateWorkspaceAsync with an operation label. Install, cleanup and per-mod management each
+ * decide what to show. Every change to mods is handed to R.MutateProAsync with an
+ * operation label. Install, cleanup and per-mod management each
  * open a dialog through ShowDialog, and the install flow always navigates back to the "mods" page,
  * whether it succeeds or throws.
  */
@@ -145,16 +145,16 @@ public partial class MainWindow
                 configs.Length == 0 ? Info("아직 생성된 설정 파일이 없습니다.", false)
                     : Table(new[] { "설정 파일", "작업" }, configs.Select(file => new[] {
                         (UIElement)new TextBlock { Text = file, Foreground = B("#35484C"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 0, 0) },
-                        LiveButton("편집", () => EditModConfig(file), null, false) }), 4, 1))
+                        LiveButton("편집", () => EditModConfig(file), null, false) }), [4, 1]))
         };
-        // Bulk disabling goes through MutateWorkspaceAsync, while the modpack buttons call
+        // Bulk disabling asks first through ConfirmDisableAllMods, while the modpack buttons call
         // ExportModpack and ImportModpack directly.
         Expander tools = new() {
             Header = "모드팩 · 전체 끄기 · 폴더",
             Padding = new Thickness(14), Background = B("#F2F3EC"),
             Content = Stack(Gap(10), Info("모드팩은 등록한 파일을 한 ZIP으로 묶습니다. 가져온 모드는 꺼진 상태로 추가되므로 필요한 항목을 켜 주세요.", false), Gap(10),
-                    Actions(LiveButton("모드팩 저장", ExportModpack, null, true, null, true, true), LiveButton("모드팩 불러오기", ImportModpack, null, true, null, true, true), LiveButton("모드 모두 끄기", () => R.MutateWorkspaceAsync("모드 모두 끄기", ct => R.Mods.SetAllEnabledAsync(R.Profile, false, ct)), null, true, null, true, true),
-                        LiveButton("모드 폴더 열기", () => Shell.OpenFolderAsync(R.Mods.EffectiveDirectory(R.Profile)), null, false, null, true, false)), Gap(10), LiveButton("상세 진단", () => { Navigate("recovery"); return Task.CompletedTask; }, null, false, null, true, false))
+                    Actions(LiveButton("모드팩 저장", ExportModpack, null, true, null, true, true), LiveButton("모드팩 불러오기", ImportModpack, null, true, null, true, true), LiveButton("모드 모두 끄기", ConfirmDisableAllMods, null, true, null, true, true),
+                        LiveButton("모드 폴더 열기", OpenBepInExFolder, null, false, null, true, false)), Gap(10), LiveButton("상세 진단", DiagnoseMods, null, false, null, true, false))
         };
         return Stack(overview, Gap(14), list, Gap(14), configsSection, Gap(10), tools);
     }
@@ -178,21 +178,20 @@ public partial class MainWindow
         var bepInExHelp = (Button)template.Template.FindName("GuideBepInExHelp", template);
         var select = (Button)template.Template.FindName("GuideSelect", template);
 
-        // Reads the loader capability fresh on every call and colours the status by
-        // CanInstallLoader. Only this status line is re-evaluated later; the title, hint and
-        // action are fixed by the arguments.
+        // Reads the server and job state fresh on every call. Only the status line and the
+        // select button are re-evaluated later; the title, hint and action are fixed by the
+        // arguments.
         void update()
         {
-            var capability = R.Mods.LoaderCapabilityStatus(R.Profile);
-            status.Text = capability.Message;
-            status.Foreground = capability.CanInstallLoader ? B("#5E6F73") : B("#A1604B");
+            UpdateBepInExStatus(status, installed);
+            UpdateBepInExSelect(select);
         }
 
         // The download button and the BepInEx button open the same URL.
-        download.Click += async (_, _) => await OpenUrl(BepInExDownloadUrl);
-        bepInEx.Click += async (_, _) => await OpenUrl(BepInExDownloadUrl);
-        bepInExHelp.Click += async (_, _) => await ShowBepInExHelp();
-        select.Click += async (_, _) => await InstallModsLive();
+        download.Click += OpenBepInExDownloadClick;
+        bepInEx.Click += OpenBepInExDownloadClick;
+        bepInExHelp.Click += ShowBepInExHelpClick;
+        select.Click += SelectBepInExZipClick;
         update();
         // Registering update in liveBindings lets the status text be refreshed later without
         // rebuilding the guide.
@@ -205,9 +204,9 @@ public partial class MainWindow
         hint.Text = !installed ? "서버 설치를 마치면 모드를 추가할 수 있습니다."
             : loader ? "서버용 ZIP·DLL을 선택하세요.\n설치 후 바로 켜 드립니다."
                 : "모드 실행에 필요한 기본 도구입니다.\nWindows용 BepInEx ZIP과 모드를 함께 선택하세요.";
-        // Without an installed server, the action navigates to the "server" page instead of
+        // Without an installed server, the action navigates to the install page instead of
         // opening the file picker.
-        action.Content = !installed ? LiveButton("서버 설치로 이동", () => { Navigate("server"); return Task.CompletedTask; }, "Primary", false, null, false, false)
+        action.Content = !installed ? LiveButton("서버 설치로 이동", OpenInstallPage, "Primary", false, null, false, false)
             : LiveButton("파일 선택해서 설치", InstallModsLive, "Primary", true, null, true, true);
         return template;
     }
@@ -250,16 +249,13 @@ public partial class MainWindow
             Info("월드·백업·서버 본체는 유지됩니다. 정리한 원본은 서버 폴더의 .t2-mod-cleanup에 따로 보관합니다. 같은 설치 폴더를 쓰는 모든 프로필의 모드가 정리됩니다.", false)),
             "원본 보관 후 정리", () => ConfirmLive("기존 모드·설정 정리",
                 "모드가 실행되는 상태에서는 정리하면서 Valheim과 연결 중인 프로그램도 멈춥니다.\n저장하지 않은 게임 저장과 서버 월드가 손상될 수 있으므로 반드시 저장·접속을 종료한 뒤 계속하세요. 정리한 파일의 복사본은 서버 폴더 안의 .t2-mod-cleanup에 따로 보관합니다.\n원본 복원은 자동으로 바로 되돌리지 않고 확인을 요청합니다.",
-                () => R.MutateProAsync("모드 정리", async ct =>
+                () =>
                 {
-                    // The order matters: the game launch is stopped, then processes tied to the
-                    // install path, and only then are files cleaned. A stop warning is logged but
-                    // does not abort the cleanup.
-                    await R.StopGameLaunchAsync(ct);
-                    var killed = await ServerCleanup.StopForActionAsync(R.Profile.PathValue("install"), ct);
-                    if (!string.IsNullOrWhiteSpace(killed.WarningMessage)) R.Log(killed.WarningMessage, true);
-                    R.Mods.CleanupAllFromAllProfiles(plan);
-                }, true)), width: 580); return Task.CompletedTask;
+                    // The cleanup runs on the approved plan for every profile that shares the
+                    // install folder; StartModCleanup shows the archive folder afterwards.
+                    StartModCleanup(ct => R.Mods.CleanupAsync(R.Profile, plan, R.Configuration.Profiles, ct));
+                    return Task.CompletedTask;
+                }), width: 580); return Task.CompletedTask;
     }
 
     /// <summary>
@@ -285,7 +281,7 @@ public partial class MainWindow
         IReadOnlyList<ModInstallResult> results = Array.Empty<ModInstallResult>();
         try
         {
-            await R.MutateProAsync("모드 설치", async ct => results = await R.ModInstallExecutor.InstallAsync(picker.FileNames, ct), true);
+            await R.MutateProAsync("모드 설치", async ct => results = await R.Mods.InstallFilesAsync(R.Profile, picker.FileNames, message => R.Server.AddLog("INFO", R.Redact(message)), ct), true);
         }
         catch { Navigate("mods"); throw; }
         Navigate("mods");
@@ -294,7 +290,7 @@ public partial class MainWindow
         int enabled = results.Count(r => r.Enabled);
         ShowDialog("모드 설치 결과", $"사용 준비 {enabled}개 · 확인 필요 {results.Count - enabled}개", new ScrollViewer
         { MaxHeight = 360, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            Content = Stack(results.Select(r => (UIElement)Info($"{r.Kind} · {r.Package.Name}\n{r.Message}", !r.Enabled)).ToArray()) }, width: 580);
+            Content = Stack(results.Select(r => (UIElement)Info($"{r.Name}\n{r.Message}", !r.Enabled)).ToArray()) }, width: 580);
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
-using T2Valheim.Core;
+using AlroMex.ValheimLauncher.Core;
 using AlroMex.ValheimLauncher.Models;
 
 namespace AlroMex.ValheimLauncher
@@ -120,7 +120,7 @@ namespace AlroMex.ValheimLauncher
             });
             // The column widths 2.3, .8, 1.1, 1.0 and 1.6 are relative proportions, so the name
             // column is the widest.
-            var list = Card("나의 월드", "모든 목록은 샘플입니다. 실제 저장 파일을 읽지 않습니다.", Table(new[] { "월드", "크기", "최근 저장", "상태", "작업" }, rows, 2.3, .8, 1.1, 1.0, 1.6), "\uE774");
+            var list = Card("나의 월드", "모든 목록은 샘플입니다. 실제 저장 파일을 읽지 않습니다.", Table(new[] { "월드", "크기", "최근 저장", "상태", "작업" }, rows, [2.3, .8, 1.1, 1.0, 1.6]), "\uE774");
             // The add-profile preview only echoes newProfile, world and the connection mode back
             // in a dialog. Nothing is stored.
             var profile = Card("서버 프로필", "한 프로필에 서버 설정과 월드 연결을 함께 보관합니다.", Stack(

@@ -76,7 +76,7 @@ public partial class MainWindow : Window
         page=id;if(navigation.TryGetValue(id,out var item)){ if(item.IsChecked != true){item.IsChecked=true;return;}}else foreach(var radio in navigation.Values)radio.IsChecked=false;
         // pages.First throws for an id that is missing from pages, before any content changes. The
         // action area is emptied so each page adds only its own buttons.
-        PageTitle.Text=pages.First(p=>p.Id==id).Title;PageActions.Children.Clear();
+        PageTitle.Text=pages.First(p=>p.Key==id).Title;PageActions.Children.Clear();
         // With a runtime, live bindings are cleared before the page is built, so earlier ones are
         // dropped. If the build fails, the runtime-redacted message is shown in place of the page,
         // and the method returns before reaching the mock switch.

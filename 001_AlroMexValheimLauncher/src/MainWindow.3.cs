@@ -156,20 +156,21 @@ public partial class MainWindow
             else if (step == 3) body.Children.Add(Stack(LivePath("서버 설치 폴더", "install", true), Matrix(2, LiveButton("설치시작", async () => { await SaveLiveAsync(); await R.InstallAsync(); await ShowFirewallSetupAsync(); }, "Primary"), LiveButton("기존 설치 연결", async () => { if (!Core.SteamInstaller.IsInstalled(Draft().PathValue("install"))) throw new IOException("선택한 폴더에 설치 파일이 없습니다."); await SaveLiveAsync(); await ShowFirewallSetupAsync(); })), Info("Valve SteamCMD에서 Valheim Dedicated Server를 내려받습니다."), Gap(8), FirewallInstallStep()));
             else
             {
-                // Runs the start-up checks on the draft; `ok` counts the checks that passed.
-                var checks = R.Installer.Validate(Draft(), true); var ok = checks.Count(c => c.Ok);
+                // Runs the start-up checks on the draft; `ok` counts the checks that passed. The
+                // settings check is the validation a server start runs, which throws its message.
+                string? settingsError = null; try { Core.ConfigurationValidation.Validate(Draft(), true); } catch (InvalidDataException ex) { settingsError = ex.Message; }
+                var checks = new List<(string Name, bool Ok)> { ("설정", settingsError == null), ("서버 설치", Core.SteamInstaller.IsInstalled(Draft().PathValue("install"))) }; var ok = checks.Count(c => c.Ok);
                 // Example: 3 of 4 checks passing shows "3 / 4", a progress value of 0.75, and the
                 // warning text, because the counts differ.
-                body.Children.Add(Stack(T($"{ok} / {checks.Count}", 44, "#30463C", true), Progress(ok / (double)checks.Count), Gap(10), Info(checks.Count == ok ? "서버 시작 준비가 완료되었습니다." : "시작 전 필요한 항목을 먼저 채워 주세요.", checks.Count != ok)));
+                body.Children.Add(Stack(T($"{ok} / {checks.Count}", 44, "#30463C", true), Progress(ok / (double)checks.Count), Gap(10), Info(checks.Count == ok ? "서버 시작 준비가 완료되었습니다." : settingsError ?? "시작 전 필요한 항목을 먼저 채워 주세요.", checks.Count != ok)));
             }
             body.Children.Add(Gap(16));
             // Every step's button saves first. On step 4 it then closes the dialog; on any earlier
             // step it advances to the next step and re-renders.
             body.Children.Add(Actions(LiveButton(step == 4 ? "저장하고 닫기" : "저장", async () => { await SaveLiveAsync(); if (step == 4) HideDialog(); else { step++; RenderStep(); } }, "Primary")));
-            // `dialogBody` is cleared and refilled on every render. `ShowDialog` is called only
-            // when the dialog is not yet visible, so later steps replace the content of the open
-            // dialog.
-            dialogBody.Children.Clear(); dialogBody.Children.Add(body); if (dialog.Visibility != Visibility.Visible) ShowDialog("초기 설정 마법사", "각 단계는 설정을 저장할 수 있으며 위험한 작업은 한 번 더 확인합니다.", body, "", null, 660);
+            // `ModalBody` is refilled on every render. `ShowDialog` is called only when the
+            // dialog is not yet visible, so later steps replace the content of the open dialog.
+            ModalBody.Content = body; if (Modal.Visibility != Visibility.Visible) ShowDialog("초기 설정 마법사", "각 단계는 설정을 저장할 수 있으며 위험한 작업은 한 번 더 확인합니다.", body, "", null, 660);
         }
         // Draws the first step and returns an already-completed task, since the wizard then runs
         // through its own button callbacks.

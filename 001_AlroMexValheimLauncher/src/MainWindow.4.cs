@@ -35,14 +35,14 @@ public partial class MainWindow:Window
  }
  UIElement LiveDashboardTerminal(){Grid header=new();header.Children.Add(T("터미널 로그",16,"#263F36",true));var diagnostics=LiveButton("로그 · 진단",()=>{Navigate("console");return Task.CompletedTask;});diagnostics.HorizontalAlignment=HorizontalAlignment.Right;diagnostics.Padding=new Thickness(12,4,12,4);header.Children.Add(diagnostics);return DashboardSurface(Stack(header,Gap(10),LiveLogPanel(396,true)));}
  Task ShowFirewallSetupAsync()
- {var profile=R.Profile.Clone();var settings=FirewallService.Settings(profile);
+ {var profile=R.Profile.Clone();var settings=FirewallSettings.FromProfile(profile);
   if(!SteamInstaller.IsInstalled(profile.PathValue("install"))){ShowDialog("서버 설치 필요","서버를 먼저 설치한 뒤 UDP 방화벽을 허용해 주세요.",null,"확인",null,580);return Task.CompletedTask;}
   ShowDialog("설치 후 연결 준비 · UDP 방화벽","아래 버튼을 누르면 Windows 관리자 권한 승인이 표시됩니다.",Stack(
    Pair("허용 포트","UDP "+settings.Ports),Pair("방향 · 네트워크","수신 · 개인 / 공용 / 도메인"),Gap(10),
    T("허용할 서버 프로그램",13,"#354F45",true),Code(settings.Program),Gap(12),
    Info("저장된 서버 설정의 포트에 맞춰 Windows 방화벽 허용 규칙을 만듭니다. 다른 프로그램과 포트를 모두 개방하지 않습니다."),
    Gap(10),Info("코드 접속에는 공유기 포트포워딩이 필요 없습니다. Steam 직접 접속은 공유기 설정이 별도로 필요할 수 있습니다."),
-   Gap(12),LiveButton("UDP 방화벽 허용",async()=>{await R.ExecuteAsync(profile.Clone(),"UDP 방화벽",ct=>FirewallService.ConfigureAsync(profile,ct));ToastMessage("UDP "+settings.Ports+" 방화벽 규칙을 준비했습니다.");},"Primary")),"나중에",null,580);return Task.CompletedTask;}
+   Gap(12),LiveButton("UDP 방화벽 허용",async()=>{await ConfigureFirewallAsync(profile);ToastMessage("UDP "+settings.Ports+" 방화벽 규칙을 준비했습니다.");},"Primary")),"나중에",null,580);return Task.CompletedTask;}
  UIElement FirewallInstallStep()=>Card("설치 후 · UDP 방화벽 허용","Windows 방화벽에 서버 통신 규칙을 추가합니다.",Stack(Info("서버 설치를 마친 뒤 한 번 실행하세요. 서버 포트나 설치 폴더를 바꾸면 설정을 저장한 후 다시 적용해 주세요."),Gap(10),LiveButton("UDP 방화벽 설정",ShowFirewallSetupAsync)),"\uE8A5");
  UIElement LiveConnectionSettings()
  {
@@ -70,11 +70,11 @@ public partial class MainWindow:Window
   return Stack(Card("서버 콘솔","LIVE OUTPUT",LiveLogPanel(315),"\uE756"),Gap(18),Card("진단 · 문제 해결","TROUBLESHOOTING",Matrix(4,LiveButton("접속 진단",NetworkReportAsync,null,false,null,true),LiveButton("설치 파일 검사",()=>{Navigate("install");return Task.CompletedTask;}),LiveButton("월드 · 경로 확인",()=>Detail("경로 확인",PathsReport(R.Profile)),null,false,null,true),LiveButton("모드 진단",()=>Detail("모드 진단",R.Mods.Diagnose(R.Profile)),null,false,null,true)),"\uE8A5"));}
  UIElement LiveLogPanel(double height,bool compact=false)
  {ComboBox filter=new(){ItemsSource=new[]{"전체","INFO","WARN","ERROR","SERVER","INSTALL"},SelectedItem=state.LogFilter};
-  filter.SelectionChanged+=(_,_)=>{if(filter.SelectedItem is string value&&state.LogFilter!=value){state.LogFilter=value;Refresh();}};
-  TextBox search=Input("logSearch");search.TextChanged+=(_,_)=>{if(compact)ApplyLiveBindings();else Refresh();};
+  filter.SelectionChanged+=(_,_)=>{if(filter.SelectedItem is string value&&state.LogFilter!=value){state.LogFilter=value;RefreshLive();}};
+  TextBox search=Input("logSearch");search.TextChanged+=(_,_)=>{if(compact)ApplyLiveBindings();else RefreshLive();};
   TextBox text=new(){IsReadOnly=true,AcceptsReturn=true,TextWrapping=TextWrapping.NoWrap,FontFamily=new("Consolas"),FontSize=12,Background=B("#14292D"),Foreground=B("#BAD1BD"),BorderThickness=new(0),Padding=new(12),VerticalContentAlignment=VerticalAlignment.Top,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,Height=height};
   AutomationProperties.SetAutomationId(text,"live-log-output");
-  text.Loaded+=(_,_)=>text.ScrollToEnd();liveBindings.Add(()=>{text.Text=LiveLogText();if(followLiveLogs)text.ScrollToEnd();});CheckBox auto=new(){Style=(Style)FindResource("Toggle"),IsChecked=followLiveLogs};AutomationProperties.SetAutomationId(auto,"follow-live-logs");AutomationProperties.SetName(auto,"새 로그 자동 스크롤");auto.Checked+=(_,_)=>followLiveLogs=true;auto.Unchecked+=(_,_)=>followLiveLogs=false;UIElement follow=Box(Columns(T(compact?"자동 스크롤":"새 로그 자동 스크롤",compact?12:13,"#243239"),auto,compact?3:4,1),"#F2F5EF",compact?7:13);Button cancel=Btn("진행 중 작업 취소",()=>R.CancelAsync(),"Danger");liveBindings.Add(()=>cancel.IsEnabled=R.Server.Running||R.ActiveTask!=null);Button clear=LiveButton("화면 비우기",()=>{R.Server.Logs.Clear();return Task.CompletedTask;});
+  text.Loaded+=(_,_)=>text.ScrollToEnd();liveBindings.Add(()=>{text.Text=LiveLogText();if(followLiveLogs)text.ScrollToEnd();});CheckBox auto=new(){Style=(Style)FindResource("Toggle"),IsChecked=followLiveLogs};AutomationProperties.SetAutomationId(auto,"follow-live-logs");AutomationProperties.SetName(auto,"새 로그 자동 스크롤");auto.Checked+=(_,_)=>followLiveLogs=true;auto.Unchecked+=(_,_)=>followLiveLogs=false;UIElement follow=Box(Columns(T(compact?"자동 스크롤":"새 로그 자동 스크롤",compact?12:13,"#243239"),auto,compact?3:4,1),"#F2F5EF",compact?7:13);Button cancel=Btn("진행 중 작업 취소",CancelLiveLogOperation,"Danger");liveBindings.Add(()=>UpdateLiveLogCancel(cancel));Button clear=LiveButton("화면 비우기",ClearLiveLogs);
   if(compact){TextBlock? placeholder=null;cancel.Content="작업 취소";Grid queryField=new();queryField.Children.Add(search);placeholder=T("로그 검색",12,"#858B81");placeholder.Margin=new Thickness(11,0,0,0);placeholder.IsHitTestVisible=false;placeholder.Visibility=search.Text.Length==0?Visibility.Visible:Visibility.Collapsed;search.TextChanged+=(_,_)=>placeholder!.Visibility=search.Text.Length==0?Visibility.Visible:Visibility.Collapsed;queryField.Children.Add(placeholder);AutomationProperties.SetName(search,"로그 검색");return Stack(Columns(filter,queryField),Gap(8),text,Gap(8),Columns(follow,Actions(cancel,clear),0.8,1.2));}
   return Stack(Matrix(2,filter,search),text,Gap(12),Columns(follow,Actions(cancel,clear)));}
  string LiveLogText()=>string.Join("\n",R.Server.Logs.Where(l=>(state.LogFilter=="전체"||l.Level==state.LogFilter)&&l.Message.Contains(state.Get("logSearch"),StringComparison.OrdinalIgnoreCase)).Select(l=>$"{l.Time:HH:mm:ss} [{l.Level}] {l.Message}"));
@@ -95,25 +95,8 @@ public partial class MainWindow:Window
   diagnostics+="\n\n모드\n"+R.Mods.Diagnose(R.Profile)+"\n\n최근 로그\n"+string.Join("\n",R.Server.Logs.TakeLast(100).Select(l=>$"{l.Time:O} [{l.Level}] {l.Message}"));
   var file=SaveFile("Valheim-diagnostics.txt","진단 TXT|*.txt");if(file!=null){await File.WriteAllTextAsync(file,SupportRedact(diagnostics));ToastMessage("비밀값·플레이어 ID·IP를 가린 진단 파일을 저장했습니다.");}}
  UIElement LiveModifiers()
- {PageMeta("프리셋 · 플레이 규칙 · 고급 배율 / 저장 후 다음 서버 시작에 적용",LiveButton("기본값",()=>ConfirmLive("기본값으로 되돌리기","초대코드·서버 이름·비밀번호는 유지하고 나머지 설정을 초기화합니다.",()=>{var code=state.Get("joinCode");var name=state.Get("name");var password=state.Get("password");LauncherProfile.ApplyDefaults(state.Values);SetLiveValue("joinCode",code);SetLiveValue("name",name);SetLiveValue("password",password);return Task.CompletedTask;}),null,true,null,false,true),LiveButton("설정 저장",SaveLiveAsync,"Primary",true,null,true,true));
-  var host=new ContentControl();Action? rebuild=null;var field=new Action<string,string,string>((label,key,help)=>host.Content=Stack(Columns(Field(label,key,help),Field("빌드","difficultyScale"),1.7,0.8)));
-  var compact=new Action<string,Dictionary<string,string>>((label,terms)=>host.Content=LiveSetting(label,terms));
-  rebuild=()=>{switch(state.Get("modifier")){case "combat":compact("전투 규칙",new()
-   {["veryeasy"]="매우 쉬움",["easy"]="쉬움",["hard"]="어려움",["veryhard"]="매우 어려움"});break;
-  case "deathpenalty":compact("사망 벌칙",new Dictionary<string,string>{["casual"]="캐주얼",["veryeasy"]="매우 완화",["easy"]="완화",["hard"]="강화",["hardcore"]="하드코어"});break;
-  case "resources":compact("자원 습득",new()
-   {["muchless"]="대폭 감소",["less"]="감소",["more"]="증가",["muchmore"]="대폭 증가"});break;
-  case "raids":compact("습격",new()
-   {["none"]="없음",["muchless"]="대폭 감소",["less"]="감소",["more"]="증가",["muchmore"]="대폭 증가"});break;
-  case "portals":compact("포탈",new()
-   {["casual"]="캐주얼",["hard"]="강화"});break;
-  case "scaling":field("난이도 배율","difficultyScale","0~10");break;
-  case "mods":field("프로필 이름","profileName","");break;
-  case "keys":field("선택한 글로벌 키","customKeys","쉼표로 구분");break;
-  case "overrides":field("월드 설정 덮어쓰기","savedWorldModifiers","world_modifiers.json");break;
-  default:compact("빌드",new()
-   {["normal"]="보통",["casual"]="캐주얼",["easy"]="쉬움",["hard"]="어려움",["hardcore"]="하드코어",["immersive"]="몰입"});break;
-  }};
-  rebuild();
+ {var host=new ContentControl();
+  PageMeta("프리셋 · 플레이 규칙 · 고급 배율 / 저장 후 다음 서버 시작에 적용",LiveButton("기본값",()=>ConfirmLive("기본값으로 되돌리기","초대코드·서버 이름·비밀번호는 유지하고 나머지 설정을 초기화합니다.",()=>ResetWorldPreset(host)),null,true,null,false,true),LiveButton("설정 저장",SaveLiveAsync,"Primary",true,null,true,true));
+  RenderWorldOptions(host);
   return host;}
 }

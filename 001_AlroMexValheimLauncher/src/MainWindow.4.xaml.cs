@@ -35,6 +35,20 @@ public partial class MainWindow : Window
             zl.zf.R.Server.AddLog("INFO", "기존 모드 정리 완료 · 원본 보관: " + archive);
         }
     }
+    /// <summary>
+    /// The other half of `ba`: the approved plan it cleans, reached through `zl`, and the archive
+    /// folder the cleanup returns.
+    /// </summary>
+    sealed partial class ba
+    {
+        internal az zl = null!;
+        internal string archive = "";
+    }
+    sealed class az
+    {
+        internal MainWindow zf = null!;
+        internal ModCleanupPlan plan = null!;
+    }
     sealed class bb
     {
         internal MainWindow zo = null!;
@@ -347,10 +361,7 @@ public partial class MainWindow : Window
 
         internal Task ajs(CancellationToken ct)
         {
-            // The archive call is synchronous, and a completed task is returned for the delegate
-            // signature.
-            ajg.R.Worlds.Archive(ajg.R.Profile, world);
-            return Task.CompletedTask;
+            return ajg.R.Worlds.DeleteAsync(ajg.R.Profile, world, ct);
         }
 
         internal Func<Task>? ajk;

@@ -33,7 +33,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             if (dir != null)
             {
                 ajg.HideDialog();
-                await ajg.R.MutateProAsync("월드 내보내기", ct => ajg.R.Worlds.ExportAsync(world, dir, ct), true);
+                await ajg.R.MutateProAsync("월드 내보내기", ct => { ajg.R.Worlds.Export(ajg.R.Profile, world, System.IO.Path.Combine(dir, world.Name + ".fwl")); return Task.CompletedTask; }, true);
             }
         }
 

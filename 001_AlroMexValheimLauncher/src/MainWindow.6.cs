@@ -38,7 +38,8 @@ public partial class MainWindow : Window
     {
         PreviewKeyDown += Window_KeyDown;
 
-        DesignRoot = new Grid();
+        WindowStyle = WindowStyle.None; ResizeMode = ResizeMode.CanMinimize;
+        DesignRoot = new Grid { Width = 1672, Height = 941 };
         DesignRoot.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         DesignRoot.ColumnDefinitions.Add(new ColumnDefinition());
 
@@ -53,9 +54,9 @@ public partial class MainWindow : Window
         var titleBar = new Grid();
         titleBar.MouseLeftButtonDown += TitleBar_Drag;
         var windowButtons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        var minimizeButton = new Button();
+        var minimizeButton = new Button { Content = "—" };
         minimizeButton.Click += Minimize_Click;
-        var closeButton = new Button();
+        var closeButton = new Button { Content = "✕" };
         closeButton.Click += Close_Click;
         windowButtons.Children.Add(minimizeButton);
         windowButtons.Children.Add(closeButton);
@@ -68,7 +69,9 @@ public partial class MainWindow : Window
         ProActivationButtonText = new TextBlock();
         ActivateProButton = new Button { Content = ProActivationButtonText };
         ActivateProButton.Click += Activation_Click;
-        ProCodePlaceholderButton = new Button();
+        AutomationProperties.SetAutomationId(ActivateProButton, "pro-activate");
+        ProCodePlaceholderButton = new Button { Content = "프로코드 받기" };
+        AutomationProperties.SetAutomationId(ProCodePlaceholderButton, "pro-code");
         ProCodePlaceholderButton.Click += ProCode_Click;
         var activationContent = new StackPanel();
         activationContent.Children.Add(ProActivationTitleText);
@@ -77,8 +80,9 @@ public partial class MainWindow : Window
         activationContent.Children.Add(ProCodePlaceholderButton);
         ProActivationCard.Child = activationContent;
         ProPurchaseCard = new Border();
-        PurchaseProButton = new Button();
+        PurchaseProButton = new Button { Content = "유튜브 멤버십 가입" };
         PurchaseProButton.Click += Membership_Click;
+        AutomationProperties.SetAutomationId(PurchaseProButton, "pro-membership");
         ProPurchaseCard.Child = PurchaseProButton;
         MembershipCards.Children.Add(ProActivationCard);
         MembershipCards.Children.Add(ProPurchaseCard);

@@ -19,6 +19,19 @@ using AlroMex.ValheimLauncher.Core; using AlroMex.ValheimLauncher.Models;
 namespace AlroMex.ValheimLauncher;
 public partial class MainWindow : Window
 {
+    /// <summary>
+    /// The sample players page: role filters, one row per sample player with its manage dialog,
+    /// and the add dialog in the header.
+    /// </summary>
+    private UIElement PlayersPage()
+    {
+        PageMeta("함께하는 바이킹의 접속과 권한을 관리하세요.", Btn("사용자 추가", AddPlayer, "Primary", "add-player"));
+        var filters = Actions(new[] { "전체", "관리자", "허용 목록", "차단" }.Select(f => Btn(f, () => { state.PlayerFilter = f; Navigate("players"); }, state.PlayerFilter == f ? "Primary" : null)).ToArray());
+        var shown = state.Players.Where(p => state.PlayerFilter == "전체" || p.Role == state.PlayerFilter).ToList();
+        var rows = shown.Select(p => new UIElement[] { Stack(T(p.Name, 14, "#3C5442", true), Gap(4), T(p.Id, 11, "#87947F")), Badge(p.Role, p.Role != "차단"), T(p.Duration, 13, "#243239"), Badge(p.Online ? "접속 중" : "오프라인", p.Online), Actions(Btn("관리", () => EditPlayer(p))) });
+        return Stack(Matrix(3, Mini("ONLINE", $"{OnlinePlayers} / 10"), Mini("ADMINS", $"{state.Players.Count(p => p.Role == "관리자")}명"), Mini("BANNED", $"{state.Players.Count(p => p.Role == "차단")}명")),
+            Card("플레이어 · 권한 목록", "모든 목록은 샘플입니다. 실제 권한 파일을 읽지 않습니다.", Stack(filters, Gap(14), Table(new[] { "플레이어", "권한", "접속 시간", "상태", "작업" }, rows, [2, 1.1, 1, 1, 1]), shown.Count == 0 ? Info("조건에 맞는 샘플 사용자가 없습니다.", false) : Gap(0)), "\uE716"));
+    }
     private void AddPlayer()
     {
         ShowDialog("권한 목록에 사용자 추가", "서버 로그 또는 게임 F2 화면의 플랫폼 ID를 사용하는 흐름입니다. 지금은 샘플만 추가합니다.", Stack(Field("표시 이름", "playerName", "", "새 바이킹"), Gap(12), Field("플랫폼 ID", "playerId", "예: Steam_DEMO_NEW", "Steam_DEMO_NEW"), Gap(12), Select("권한", "playerRole", "플레이어", "관리자", "허용 목록", "차단")), "샘플 사용자 추가", () =>
@@ -83,7 +96,7 @@ public partial class MainWindow : Window
         // adds a notice, and the vanilla action clears every sample's flag and resets the profile
         // value.
         return Stack(Info("Valheim은 공식 모드·Steam Workshop 지원이 없습니다. 1.0과 콘솔 크로스플레이 호환성을 보장하지 않습니다.", true), Gap(18),
-            Card("모드 라이브러리", "BEPINEX / LOCAL PACKAGES  ·  실제 설치된 모드가 아닙니다.", Stack(Columns(search, Btn("검색", () => Navigate("mods")), 6, 1), Gap(16), Table(new[] { "모드", "적용 범위", "호환성", "사용", "작업" }, rows, 2.5, 1.2, 1.5, .8, .6), shown.Count == 0 ? Info("검색 결과가 없습니다.", false) : Gap(0)), "\uE8A5"), Gap(18),
+            Card("모드 라이브러리", "BEPINEX / LOCAL PACKAGES  ·  실제 설치된 모드가 아닙니다.", Stack(Columns(search, Btn("검색", () => Navigate("mods")), 6, 1), Gap(16), Table(new[] { "모드", "적용 범위", "호환성", "사용", "작업" }, rows, [2.5, 1.2, 1.5, .8, .6]), shown.Count == 0 ? Info("검색 결과가 없습니다.", false) : Gap(0)), "\uE8A5"), Gap(18),
             Columns(Card("모드 프로필", "바닐라와 모드 구성을 구분해서 보관하세요.", Stack(Select("실행 구성", "modProfile", "바닐라 · 기본", "모드 구성 · 미검증"), Gap(16), Actions(Btn("구성 내보내기", () => Preview("모드 구성 내보내기", null)), Btn("바닐라로 전환", () => Confirm("바닐라 구성", "모든 샘플 모드 토글을 끕니다.", () => { foreach (var mod in samples) state.Flags["mod-" + mod.Key] = false; state.Values["modProfile"] = "바닐라 · 기본"; })))), "\uE8A5"),
                 Card("적용 전 확인", "COMPATIBILITY FIRST", Stack(T("01   서버 버전과 로더 확인\n02   모드 의존성과 충돌 확인\n03   클라이언트 설치·크로스플레이 확인\n04   월드 백업 후 시험 기동", 13, "#71826A"), Gap(15), Btn("백업 먼저 준비하기", () => Navigate("backups"))), "\uE8A5"), 1, 1));
     }
@@ -96,7 +109,7 @@ public partial class MainWindow : Window
         // The latest-backup tile reads the first list entry because CreateBackup inserts at index
         // 0, and it falls back to 백업 없음 when the list is empty. Delete removes the row's own entry
         // after confirmation.
-        return Stack(Matrix(3, Mini("RECOVERY POINTS", $"{state.Backups.Count}개의 샘플 백업"), Mini("LATEST BACKUP", state.Backups.FirstOrDefault()?.Time ?? "백업 없음"), Mini("WORLD PROTECTION", "전체 월드 + 설정")), Card("백업 보관함", "게임 자체 백업과 T2 관리 백업을 구분해서 운영할 예정입니다.", Table(new[] { "백업 시점", "월드", "크기", "상태", "작업" }, state.Backups.Select(b => new UIElement[] { Stack(T(b.Time, 14, "#3C5442", true), Gap(4), T(b.Kind, 11, "#87947F")), T(b.World, 14, "#243239"), T(b.Size, 13, "#243239"), Badge("샘플 백업", true), Actions(Btn("검증", () => Preview("백업 검증", "매니페스트, 파일 구성과 해시를 확인하는 화면입니다. 현재 백업은 실제 파일이 아닙니다.")), Btn("복원", () => RestoreBackup(b)), Btn("삭제", () => Confirm("백업 삭제", $"{b.Time} 백업을 샘플 목록에서 제거합니다.", () => state.Backups.Remove(b)), "Danger")) }), 1.7, 1.2, .8, 1, 2.1), "\uE74E"), Gap(18),
+        return Stack(Matrix(3, Mini("RECOVERY POINTS", $"{state.Backups.Count}개의 샘플 백업"), Mini("LATEST BACKUP", state.Backups.FirstOrDefault()?.Time ?? "백업 없음"), Mini("WORLD PROTECTION", "전체 월드 + 설정")), Card("백업 보관함", "게임 자체 백업과 T2 관리 백업을 구분해서 운영할 예정입니다.", Table(new[] { "백업 시점", "월드", "크기", "상태", "작업" }, state.Backups.Select(b => new UIElement[] { Stack(T(b.Time, 14, "#3C5442", true), Gap(4), T(b.Kind, 11, "#87947F")), T(b.World, 14, "#243239"), T(b.Size, 13, "#243239"), Badge("샘플 백업", true), Actions(Btn("검증", () => Preview("백업 검증", "매니페스트, 파일 구성과 해시를 확인하는 화면입니다. 현재 백업은 실제 파일이 아닙니다.")), Btn("복원", () => RestoreBackup(b)), Btn("삭제", () => Confirm("백업 삭제", $"{b.Time} 백업을 샘플 목록에서 제거합니다.", () => state.Backups.Remove(b)), "Danger")) }), [1.7, 1.2, .8, 1, 2.1]), "\uE74E"), Gap(18),
             Columns(Card("백업 정책", "RETENTION POLICY", Stack(Matrix(2, Field("보관 기간 (일)", "retention"), Select("압축 형식", "compression", "ZIP", "폴더 복사")), Field("백업 저장 경로", "backupPath"), Gap(12), Actions(Btn("정책 저장", () => ToastMessage("백업 정책을 목업에 보관했습니다."), "Primary"), Btn("예약 설정", () => Navigate("automation")))), "\uE8A5"),
             Card("복원 절차", "확인 후 한 단계씩 진행합니다.", Stack(T("서버 중지 → 현재 월드 보호 백업 → 복원 파일 검증 → 복원 → 시험 실행", 15, "#4B6448", true), Gap(16), Info("실행 중인 서버의 파일을 그대로 덮어쓰지 않도록 설계했습니다. 목업에서도 서버 중지 후 복원 흐름을 열 수 있습니다.", true)), "\uE8A5"), 1, 1));
     }
@@ -119,7 +132,7 @@ public partial class MainWindow : Window
         PageMeta("반복 작업을 예약하고 서버가 멈췄을 때의 대응을 준비하세요.", Btn("작업 추가", AddSchedule, "Primary", "add-schedule"));
         // Each delete button captures its own schedule row and removes it only after confirmation,
         // while "지금 실행" only opens a preview.
-        return Stack(Card("예약 작업", "ASIA/SEOUL  /  실제 예약 엔진은 연결되지 않았습니다.", Table(new[] { "작업", "예약 시간", "상태", "관리" }, state.Schedules.Select(s => new UIElement[] { T(s.Action, 14, "#415A46", true), T(s.Time, 13, "#243239"), Badge(s.Status), Actions(Btn("지금 실행", () => Preview($"{s.Action} · 예약 실행", "저장 → 종료 → 작업 → 시작 흐름의 미리보기입니다. 실제 작업이나 스케줄러는 실행하지 않습니다.")), Btn("삭제", () => Confirm("예약 삭제", "샘플 예약 목록에서 작업을 제거합니다.", () => state.Schedules.Remove(s)))) }), 1.5, 1.3, 1.8, 1.8), "\uE787"),
+        return Stack(Card("예약 작업", "ASIA/SEOUL  /  실제 예약 엔진은 연결되지 않았습니다.", Table(new[] { "작업", "예약 시간", "상태", "관리" }, state.Schedules.Select(s => new UIElement[] { T(s.Action, 14, "#415A46", true), T(s.Time, 13, "#243239"), Badge(s.Status), Actions(Btn("지금 실행", () => Preview($"{s.Action} · 예약 실행", "저장 → 종료 → 작업 → 시작 흐름의 미리보기입니다. 실제 작업이나 스케줄러는 실행하지 않습니다.")), Btn("삭제", () => Confirm("예약 삭제", "샘플 예약 목록에서 작업을 제거합니다.", () => state.Schedules.Remove(s)))) }), [1.5, 1.3, 1.8, 1.8]), "\uE787"),
             Gap(18), Columns(Card("자동 복구", "WATCHDOG", Stack(Toggle("비정상 종료 감지", "watchdog", "예상치 못한 종료 시 복구 정책 사용"), Gap(12), Matrix(2, Select("재시도 횟수", "retry", "3회", "1회", "5회"), Select("재시도 대기", "retryDelay", "30초", "60초", "120초")), Info("사용자가 직접 중지한 서버는 자동으로 다시 시작하지 않는 방식으로 구현할 예정입니다.", false), Gap(12), Btn("장애 상황 미리보기", () => ShowDialog("서버 종료 감지 · 예시", "샘플 장애 알림입니다. 실제 서버 프로세스는 없습니다.", Stack(Pair("상태", "예상치 못한 종료 예시", "#3C5148"), Pair("재시도 정책", state.Get("retry", "3회"), "#3C5148"), Gap(12), Info("로그 보관 → 재시도 → 반복 실패 시 알림의 순서입니다.", true)), "확인", width: 580))), "\uE8A5"),
             Card("예약 실행 정책", "사람이 있는 서버를 배려하는 운영", Stack(Toggle("접속자가 없을 때만 실행", "emptyOnly", "플레이어가 있으면 다음 시점에 다시 확인"), Gap(12), Toggle("작업 전 백업", "scheduledBackup", "예약 업데이트·재시작 전 보호"), Gap(12), Toggle("완료 · 실패 알림", "scheduledNotify", "디스코드 연동 설정에 따라 전송 예정"), Gap(16), Actions(Btn("정책 저장", () => ToastMessage("자동화 정책을 목업에 반영했습니다."), "Primary"), Btn("알림 설정", () => Navigate("discord")))), "\uE8A5"), 1, 1));
     }
@@ -205,7 +218,7 @@ public partial class MainWindow : Window
     {
         // The default source dereferences runtime with `!`, so a call without a source needs
         // runtime to be set.
-        source ??= () => { var e = ResolveEffective(); return ResolveStatusScene(e.server, runtime!.Operation, runtime.CanRunServerOperation()); };
+        source ??= new cp { aex = this }.aey;
         var art = new Image { Width = 40, Height = 40, Stretch = Stretch.Uniform }; AutomationProperties.SetAutomationId(art, "server-state-art");
         var iconTile = new Border { Width = 58, Height = 58, CornerRadius = new(12), BorderBrush = B("#D8D9C9"), BorderThickness = new(1), Child = art, Background = B("#EEF0E8"), VerticalAlignment = VerticalAlignment.Center };
         var title = T("", 21, "#263F36", true); AutomationProperties.SetAutomationId(title, "server-state-title");
@@ -226,7 +239,7 @@ public partial class MainWindow : Window
             var scene = source(); if (ReferenceEquals(previous, scene)) return; previous = scene;
             // Any Art value not listed falls through to the green background.
             iconTile.Background = scene.Art switch { "installing" => B("#F2E9D8"), "warning" => B("#F8E5E0"), "stopped" => B("#EDEEE7"), _ => B("#DDE7DD") };
-            art.Source = StatusIcon(scene); title.Text = scene.Title; hint.Text = scene.Hint; progress.Visibility = scene.Busy ? Visibility.Visible : Visibility.Collapsed;
+            art.Source = StatusIcon(scene); art.Tag = scene.Art + ":" + scene.Symbol; AutomationProperties.SetName(art, scene.Title + " · " + scene.Hint); title.Text = scene.Title; hint.Text = scene.Hint; progress.Visibility = scene.Busy ? Visibility.Visible : Visibility.Collapsed;
         }
         // The first Update fills the panel before it is returned, and the closure is added to
         // liveBindings so running that list redraws the panel.

@@ -110,8 +110,8 @@ public partial class MainWindow : Window
         Navigate("dashboard"); UpdateLayout();
         // TranslatePoint gives each button's offset inside PageHost. A smaller Y means the install
         // action sits higher on the page.
-        var installButton = B("서버 설치"); var installTop = installButton.TranslatePoint(new Point(), PageHost).Y;
-        var startButton = B("▷ 서버 시작"); var startTop = startButton.TranslatePoint(new Point(), PageHost).Y;
+        var installButton = action("서버 설치"); var installTop = installButton.TranslatePoint(new Point(), PageHost).Y;
+        var startButton = action("▷ 서버 시작"); var startTop = startButton.TranslatePoint(new Point(), PageHost).Y;
         Check(installTop < startTop, "Dashboard installation actions precede lifecycle actions", checks);
         // Expected to open the install-required dialog rather than start anything, since the
         // server is not installed at this point.
@@ -119,10 +119,10 @@ public partial class MainWindow : Window
         Check(ModalTitle.Text == "서버 설치 필요" && ModalDescription.Text.Contains("서버를 먼저 설치해야"), "Missing installation shows an explanation before navigation", checks);
         // A custom path is typed first, so the default-folder button must visibly overwrite it for
         // the next check to pass.
-        HideDialog(); Navigate("install"); UpdateLayout(); F<WpfTextBox>("field-install").Text = System.IO.Path.Combine(R.Store.Root, "custom-install");
-        B("기본폴더").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent));
-        Check(state.Get("install", "") == System.IO.Path.Combine(R.Store.Root, "server") && F<WpfTextBox>("field-install").Text == state.Get("install", ""), "Default folder button restores the launcher data root server path", checks);
-        Check(!Descendants<TextBlock>(PageHost).Any(t => t.Text == "진행 상황") && !pages.Any(p => p.Id == "network"), "Removed progress section and remote panel are absent", checks);
+        HideDialog(); Navigate("install"); UpdateLayout(); field<WpfTextBox>("field-install").Text = System.IO.Path.Combine(R.Store.Root, "custom-install");
+        action("기본폴더").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent));
+        Check(state.Get("install", "") == System.IO.Path.Combine(R.Store.Root, "server") && field<WpfTextBox>("field-install").Text == state.Get("install", ""), "Default folder button restores the launcher data root server path", checks);
+        Check(!Descendants<TextBlock>(PageHost).Any(t => t.Text == "진행 상황") && !pages.Any(p => p.Key == "network"), "Removed progress section and remote panel are absent", checks);
         // Reflection sets ServerController's private process field to this process; the guard
         // checks below rely on the controller then treating the server as running. If the field is
         // renamed, GetField returns null and the ! only hides the warning, so SetValue throws. The
@@ -133,21 +133,21 @@ public partial class MainWindow : Window
         try
         {
             processField.SetValue(R.Server, current); Navigate("dashboard"); UpdateLayout();
-            var name = F<WpfTextBox>("field-name"); var original = state.Get("name", "");
+            var name = field<WpfTextBox>("field-name"); var original = state.Get("name", "");
             // Preview events are used because the guard must mark them Handled before the control
             // reacts. The name must stay equal to its value before the click.
             var mouse = new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left) { RoutedEvent = Mouse.PreviewMouseDownEvent };
             name.RaiseEvent(mouse); Check(mouse.Handled && state.Get("name", "") == original, "Edit guard: mouse input is blocked before changing server name", checks);
-            ExpectGuard("server-name click explains required shutdown"); var toggle = F<WpfCheckBox>("toggle-public");
+            Guard("server-name click explains required shutdown", checks); var toggle = field<WpfCheckBox>("toggle-public");
             // KeyEventArgs needs a presentation source; FromVisual(this) supplies the window's
             // own.
             var key = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), Environment.TickCount, Key.Space) { RoutedEvent = Keyboard.PreviewKeyDownEvent }; toggle.RaiseEvent(key);
-            Check(key.Handled, "Edit guard: keyboard toggle input is blocked", checks); ExpectGuard("public toggle explains required shutdown");
-            Navigate("install"); UpdateLayout(); B("기본폴더").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); ExpectGuard("default folder button is guarded");
-            B("설치시작").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); ExpectGuard("installation button is guarded without starting SteamCMD");
+            Check(key.Handled, "Edit guard: keyboard toggle input is blocked", checks); Guard("public toggle explains required shutdown", checks);
+            Navigate("install"); UpdateLayout(); action("기본폴더").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); Guard("default folder button is guarded", checks);
+            action("설치시작").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); Guard("installation button is guarded without starting SteamCMD", checks);
             // A delta of 120 is one standard wheel notch.
-            var branch = F<System.Windows.Controls.ComboBox>("field-branch"); var wheel = new MouseWheelEventArgs(Mouse.PrimaryDevice, Environment.TickCount, 120) { RoutedEvent = Mouse.PreviewMouseWheelEvent }; branch.RaiseEvent(wheel);
-            Check(wheel.Handled, "Edit guard: branch mouse wheel is blocked", checks); ExpectGuard("branch selector explains required shutdown");
+            var branch = field<System.Windows.Controls.ComboBox>("field-branch"); var wheel = new MouseWheelEventArgs(Mouse.PrimaryDevice, Environment.TickCount, 120) { RoutedEvent = Mouse.PreviewMouseWheelEvent }; branch.RaiseEvent(wheel);
+            Check(wheel.Handled, "Edit guard: branch mouse wheel is blocked", checks); Guard("branch selector explains required shutdown", checks);
             // The copy carries a changed name, so a successful save would be detectable in both
             // memory and disk.
             var beforeGuardedSettings = new Dictionary<string, string>(R.Profile.Values); beforeGuardedSettings["name"] = "Must not save";
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
             try { await R.SaveDraftAsync(beforeGuardedSettings, new Dictionary<string, bool>(R.Profile.Flags)); throw new InvalidOperationException("Running settings unexpectedly saved"); }
             catch (ServerMustBeStoppedException) { Check(R.Profile.Get("name", "") == original && R.Store.Load().Active.Get("name", "") == original, "Edit guard: core rejects running changes without altering memory or disk", checks); }
             // Clicking install again brings the guard dialog back on screen for the capture.
-            B("설치시작").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); UpdateLayout(); SaveCapture(System.IO.Path.Combine(directory, "server-edit-guard.png"), 1672, 941);
+            action("설치시작").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); UpdateLayout(); SaveCapture(System.IO.Path.Combine(directory, "server-edit-guard.png"), 1672, 941);
         }
         finally { processField.SetValue(R.Server, null); HideDialog(); LoadDraft(); Navigate("dashboard"); }
         Check(!R.LicenseActive, "Edit guard: QA does not grant PRO access", checks);
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
         Navigate("dashboard"); Toast.Visibility = Visibility.Collapsed; PageModeLabel.Text = "UI CHECK"; UpdateLayout();
         // ServerSnapshot is a record, so each with-expression yields a modified copy and leaves
         // stopped and running unchanged.
-        var stopped = new ServerSnapshot(false, "서버 중지"); var running = stopped with { Running = true, State = "접속 준비 완료" };
+        var stopped = new ServerSnapshot(false, "서버 중지", null, null, null, null, null); var running = stopped with { Running = true, State = "접속 준비 완료" };
         // Tuple fields are: label, snapshot, pending operation, installed, expected icon-tag
         // prefix, heading text and whether the progress bar shows. For example, "installing" pairs
         // a stopped snapshot with an operation and installed false, and expects the installing
