@@ -97,10 +97,11 @@ public partial class MainWindow
                 left.Children.Add(Gap(6)); left.Children.Add(issueText);
             }
             // Enabled takes priority over an issue, so an enabled package that has an issue still
-            // shows the "켜짐" badge. Every label of this button opens ShowModDetails.
+            // shows the "켜짐" badge. The button switches the mod, or opens ShowModDetails when a
+            // disabled mod has an issue.
             var right = Stack(Badge(package.Enabled ? "켜짐" : issue != null ? "준비 필요" : "꺼짐", package.Enabled),
                 Gap(6), Actions(
-                    LiveButton(package.Enabled ? "끄기" : issue != null ? "해결 방법" : "켜기", () => ShowModDetails(package), null, true, null, true, true),
+                    LiveButton(package.Enabled ? "끄기" : issue != null ? "해결 방법" : "켜기", () => ToggleModOrShowDetails(package, issue), null, true, null, true, true),
                     LiveButton("관리", () => ShowModDetails(package), null, true, null, true, false)));
             var border = new Border { Padding = new Thickness(14), Margin = new Thickness(0, 0, 0, 8), CornerRadius = new CornerRadius(6), Background = B("#F2F3EC"), Child = Columns(left, right, 1.5, 1) };
             body.Children.Add(border);
@@ -130,22 +131,21 @@ public partial class MainWindow
             empty.Visibility = visible == 0 ? Visibility.Visible : Visibility.Collapsed;
         };
         // refresh runs once right after the handlers are attached, so a restored search or filter
-        // takes effect as soon as the page is built.
-        search.TextChanged += (_, _) => refresh(); filter.SelectionChanged += (_, _) => refresh(); refresh();
+        // takes effect as soon as the page is built; later changes go through FilterMods, which
+        // stores them for the next build.
+        BindModFilter(search, filter, entries, empty); refresh();
 
         var list = Card("내 모드", "켜진 모드만 다음 서버 시작에 적용됩니다. 끄면 파일은 보관되어 다시 켤 수 있습니다.",
             Stack(Columns(FieldShell("이름 검색", search, ""), FieldShell("상태", filter, ""), 3, 1), Gap(12), body), "\uE8A5");
-        // The file list is read once when the page is built. Each "편집" button captures its own
-        // file path.
+        // The file list is read once when the page is built. Each row's edit button captures its
+        // own file path.
         string[] configs = R.Mods.ConfigurationFiles(R.Profile).ToArray();
         Expander configsSection = new() {
             Header = $"모드 설정 파일 · {configs.Length}개",
             Padding = new Thickness(14), Background = B("#F2F3EC"),
             Content = Stack(Gap(10), Info("모드를 켜고 서버를 한 번 실행하면 설정 파일이 만들어집니다. 서버를 종료한 뒤 편집하세요. 저장 전 원본은 자동 보관합니다.", false), Gap(10),
                 configs.Length == 0 ? Info("아직 생성된 설정 파일이 없습니다.", false)
-                    : Table(new[] { "설정 파일", "작업" }, configs.Select(file => new[] {
-                        (UIElement)new TextBlock { Text = file, Foreground = B("#35484C"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 0, 0) },
-                        LiveButton("편집", () => EditModConfig(file), null, false) }), [4, 1]))
+                    : Table(new[] { "설정 파일", "작업" }, configs.Select(ModConfigRow), [4, 1]))
         };
         // Bulk disabling asks first through ConfirmDisableAllMods, while the modpack buttons call
         // ExportModpack and ImportModpack directly.

@@ -238,8 +238,9 @@ public partial class MainWindow : Window
     {
         // Treats every button on a pro page as a pro action.
         pro = pro || IsProPage(page);
-        // Discards the task; UiAsync catches and shows all errors itself.
-        var button = Btn(label, () => _ = UiAsync(action, pro, refresh), style);
+        // The click goes through bt: a stop-requiring action first meets the running-server guard,
+        // then UiAsync runs it and catches and shows all errors itself.
+        var button = Btn(label, new bt { acg = this, action = action, pro = pro, refresh = refresh, requiresStopped = requiresStopped }.ach, style);
         void Sync()
         {
             // A stop-requiring button is enabled only when the snapshot state equals "서버 중지" exactly.
