@@ -135,7 +135,8 @@ public partial class MainWindow : Window
         Modal.Children.Add(ModalCard);
         DesignRoot.Children.Add(Modal);
 
-        Content = DesignRoot;
+        // The design is laid out at its fixed size and scaled into the window the constructor sizes.
+        Content = new Viewbox { Child = DesignRoot };
     }
 
     private void CaptureWorldOptions(string directory, List<string> checks)
