@@ -76,7 +76,7 @@ public partial class MainWindow
         AutomationProperties.SetAutomationId(filter, "mod-filter");
         AutomationProperties.SetName(filter, "모드 상태 필터");
         var body = new StackPanel(); AutomationProperties.SetAutomationId(body, "mod-list");
-        // Each row keeps its package, its enable issue and its Border, so refresh can toggle
+        // Each row keeps its package, its enable issue and its Border, so FilterMods can toggle
         // visibility without recreating anything.
         var entries = new List<(ModPackage Package, string? Issue, UIElement Border)>();
         foreach (var package in mods)
@@ -108,32 +108,14 @@ public partial class MainWindow
             entries.Add((package, issue, border));
         }
         // The message is chosen once: no mods at all, or nothing matching. The element sits last
-        // in the list and is shown only when refresh counts zero visible rows, so with no mods it
+        // in the list and is shown only when FilterMods counts zero visible rows, so with no mods it
         // is always visible.
         var empty = Info(mods.Length == 0 ? "아직 모드가 없습니다. 위의 ‘모드 설치’에서 파일을 선택하면 바로 시작할 수 있습니다." : "조건에 맞는 모드가 없습니다. 검색어나 상태 필터를 바꿔 보세요.", false);
         body.Children.Add(empty);
-        Action refresh = () =>
-        {
-            // The query is trimmed, and a missing filter selection falls back to "전체".
-            string query = search.Text.Trim(); string selected = filter.SelectedItem as string ?? "전체";
-            int visible = 0;
-            foreach (var entry in entries)
-            {
-                bool current = entry.Package.Enabled;
-                // A row is kept when the query is empty or appears case-insensitively in Name or
-                // Source, and it also passes the state filter. For example, "map" matches a name
-                // "MiniMap". "준비 필요" tests only Issue, so an enabled package with an issue appears
-                // under both "켜짐" and "준비 필요".
-                bool keep = (query.Length == 0 || entry.Package.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || entry.Package.Source.Contains(query, StringComparison.OrdinalIgnoreCase))
-                    && (selected == "전체" || selected == "켜짐" && current || selected == "꺼짐" && !current || selected == "준비 필요" && entry.Issue != null);
-                entry.Border.Visibility = keep ? Visibility.Visible : Visibility.Collapsed; if (keep) visible++;
-            }
-            empty.Visibility = visible == 0 ? Visibility.Visible : Visibility.Collapsed;
-        };
-        // refresh runs once right after the handlers are attached, so a restored search or filter
-        // takes effect as soon as the page is built; later changes go through FilterMods, which
-        // stores them for the next build.
-        BindModFilter(search, filter, entries, empty); refresh();
+        // FilterMods runs once right after the handlers are attached, so a restored search or
+        // filter takes effect as soon as the page is built; later changes run it again and store
+        // them for the next build.
+        BindModFilter(search, filter, entries, empty); FilterMods(search, filter, entries, empty);
 
         var list = Card("내 모드", "켜진 모드만 다음 서버 시작에 적용됩니다. 끄면 파일은 보관되어 다시 켤 수 있습니다.",
             Stack(Columns(FieldShell("이름 검색", search, ""), FieldShell("상태", filter, ""), 3, 1), Gap(12), body), "\uE8A5");

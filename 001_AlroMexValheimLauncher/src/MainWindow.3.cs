@@ -169,8 +169,9 @@ public partial class MainWindow
             // step it advances to the next step and re-renders.
             body.Children.Add(Actions(LiveButton(step == 4 ? "저장하고 닫기" : "저장", async () => { await SaveLiveAsync(); if (step == 4) HideDialog(); else { step++; RenderStep(); } }, "Primary")));
             // `ModalBody` is refilled on every render. `ShowDialog` is called only when the
-            // dialog is not yet visible, so later steps replace the content of the open dialog.
-            ModalBody.Content = body; if (Modal.Visibility != Visibility.Visible) ShowDialog("초기 설정 마법사", "각 단계는 설정을 저장할 수 있으며 위험한 작업은 한 번 더 확인합니다.", body, "", null, 660);
+            // dialog is not yet visible, so later steps replace the content of the open dialog;
+            // its "닫기" button closes the wizard without saving.
+            ModalBody.Content = body; if (Modal.Visibility != Visibility.Visible) ShowDialog("초기 설정 마법사", "각 단계는 설정을 저장할 수 있으며 위험한 작업은 한 번 더 확인합니다.", body, "닫기", null, 660);
         }
         // Draws the first step and returns an already-completed task, since the wizard then runs
         // through its own button callbacks.
@@ -252,10 +253,11 @@ public partial class MainWindow
     private System.Threading.Tasks.Task ManageLiveWorld(WorldInfo world)
     {
         // Cloning creates a new profile whose world is the file name without its extension. Each
-        // sidecar file is copied into the clone's save folder with ".old" removed from its name,
-        // so "Saga.db.old" arrives as "Saga.db". `File.Create` overwrites a file already there.
+        // sidecar file is copied into the worlds_local folder of the clone's save folder, where the
+        // server and WorldService keep worlds, with ".old" removed from its name, so "Saga.db.old"
+        // arrives as "Saga.db". `File.Create` overwrites a file already there.
         ShowDialog(world.Name, "원본 파일을 보존하면서 월드를 관리하세요.", Stack(Pair("크기", Core.SafeFiles.FormatBytes(world.Size)), Gap(12), Matrix(2,
-            LiveButton("월드 내보내기", async () => { var dest = SaveFile(world.Name + ".fwl", "Valheim 월드|*.fwl"); if (dest != null) { R.Worlds.Export(R.Profile, world, dest); ToastMessage("월드를 내보냈습니다."); HideDialog(); } }, null, false, null, true, true), LiveButton("새 프로필로 복제", () => AskText("복제 프로필", "복제본 이름", world.Name + " 테스트", async name => { await R.MutateProAsync("월드 복제", ct => { var source = R.Profile; var clone = Core.ServerProfile.Create(R.Store.Root, name); clone.Values["world"] = Path.GetFileNameWithoutExtension(world.Name); R.Configuration.Profiles.Add(clone); foreach (var file in R.Worlds.SidecarFiles(source, world)) { var destination = Path.Combine(clone.PathValue("savedir"), Path.GetFileName(file.Replace(".old", ""))); using var input = File.OpenRead(file); using var output = File.Create(destination); input.CopyTo(output); } return System.Threading.Tasks.Task.CompletedTask; }); ToastMessage("서버를 끈 상태에서 시험 서버 프로필로 전환해 주세요."); }), null, false, null, true, true),
+            LiveButton("월드 내보내기", async () => { var dest = SaveFile(world.Name + ".fwl", "Valheim 월드|*.fwl"); if (dest != null) { R.Worlds.Export(R.Profile, world, dest); ToastMessage("월드를 내보냈습니다."); HideDialog(); } }, null, false, null, true, true), LiveButton("새 프로필로 복제", () => AskText("복제 프로필", "복제본 이름", world.Name + " 테스트", async name => { await R.MutateProAsync("월드 복제", ct => { var source = R.Profile; var clone = Core.ServerProfile.Create(R.Store.Root, name); clone.Values["world"] = Path.GetFileNameWithoutExtension(world.Name); R.Configuration.Profiles.Add(clone); var worldsFolder = Directory.CreateDirectory(Path.Combine(clone.PathValue("savedir"), "worlds_local")).FullName; foreach (var file in R.Worlds.SidecarFiles(source, world)) { var destination = Path.Combine(worldsFolder, Path.GetFileName(file.Replace(".old", ""))); using var input = File.OpenRead(file); using var output = File.Create(destination); input.CopyTo(output); } return System.Threading.Tasks.Task.CompletedTask; }); ToastMessage("서버를 끈 상태에서 시험 서버 프로필로 전환해 주세요."); }), null, false, null, true, true),
             LiveButton("이름 변경", () => AskText("이름 변경", "새 파일 이름", world.Name, async name => { await R.MutateProAsync("월드 이름 변경", ct => R.Worlds.RenameAsync(R.Profile, world, name, ct)); HideDialog(); }), null, false, null, true, true), LiveButton("월드 삭제", () => ConfirmLive("월드 삭제", "휴지통 보관 없이 선택한 월드의 .fwl·.db 백업 파일을 영구 삭제합니다.", async () => { await R.MutateProAsync("월드 삭제", ct => R.Worlds.DeleteAsync(R.Profile, world, ct)); HideDialog(); }), "Danger", false, null, true, true)
         )), "확인", null, 580);
         return System.Threading.Tasks.Task.CompletedTask;

@@ -116,8 +116,7 @@ public partial class MainWindow : Window
 
     private UIElement LiveBackups()
     {
-        // The "지금 백업" button is a pro action and is enabled only while the server state reads
-        // "서버 중지".
+        // The "지금 백업" button is a pro action and is enabled only while the server is stopped.
         PageMeta("전체 저장 데이터 · SHA-256 무결성 검사 · 복원 전 원본 보존", LiveButton("ZIP 가져오기", async () => { if (PickFile("T2 백업 ZIP|*.zip") is { } path) await R.MutateProAsync("외부 백업 가져오기", ct => R.Backups.ImportAsync(R.Profile, path, ct), false); }, null, true), LiveButton("폴더 열기", () => OpenLocation(R.Profile.PathValue("backupPath"))), LiveButton("지금 백업", () => ConfirmLive("월드 백업", "중지된 서버의 전체 저장 데이터를 백업합니다.", () => R.BackupAsync("수동 백업")), "Primary", true, null, true, true));
         var items = R.Backups.List(R.Profile);
         // Each row offers verify (the result is shown as a toast), restore and delete. Restore and
@@ -243,8 +242,9 @@ public partial class MainWindow : Window
         var button = Btn(label, new bt { acg = this, action = action, pro = pro, refresh = refresh, requiresStopped = requiresStopped }.ach, style);
         void Sync()
         {
-            // A stop-requiring button is enabled only when the snapshot state equals "서버 중지" exactly.
-            var canRun = !requiresStopped || R.Server.Snapshot.State == "서버 중지";
+            // A stop-requiring button is enabled only while no server process runs, as the core's
+            // RequireStopped checks: stopped or exited after a crash, not starting or stopping.
+            var canRun = !requiresStopped || !R.Server.Running;
             button.IsEnabled = canRun && (enabled?.Invoke() ?? true);
             button.ToolTip = pro ? "활성화 후 무료 기간 중 1회 사용할 수 있습니다." : null;
         }
