@@ -245,6 +245,8 @@ public partial class MainWindow
     {
         InitializeComponent();
         if (!reviewMode) InitializeLive(dataRoot);
+        // The review session is the sample demo: installed and running, so it shows the join code.
+        if (reviewMode) { state.Installed = true; state.Running = true; }
         UpdateProHeader(false);
         var workArea = SystemParameters.WorkArea;
         // The scale is capped at 1, so the window never grows beyond DesignRoot. If DesignRoot

@@ -48,7 +48,7 @@ public sealed class MockSession
         // Sample settings that pass SettingsError: a name, a file-safe world, a port in range, a
         // five-character-or-longer password and positive intervals.
         ["name"] = "BELVAVO Valheim", ["world"] = "Midgard", ["port"] = "2456", ["password"] = "viking2468", ["instanceid"] = "1",
-        ["install"] = @"D:\ValheimServer", ["savedir"] = @"D:\ValheimServer	2-data", ["logFile"] = @"D:\ValheimServer	2-data\server.log", ["backupPath"] = @"D:\ValheimBackup",
+        ["install"] = @"D:\ValheimServer", ["savedir"] = @"D:\ValheimServer\t2-data", ["logFile"] = @"D:\ValheimServer\t2-data\server.log", ["backupPath"] = @"D:\ValheimBackup",
         ["saveinterval"] = "1800", ["backups"] = "4", ["backupshort"] = "7200", ["backuplong"] = "43200",
         ["preset"] = "Normal", ["combat"] = "기본값", ["deathpenalty"] = "기본값", ["resources"] = "기본값", ["raids"] = "기본값", ["portals"] = "기본값",
         ["branch"] = "공개 안정 버전", ["retention"] = "30", ["compression"] = "ZIP", ["retry"] = "3회", ["retryDelay"] = "30초",
