@@ -171,7 +171,9 @@ public sealed class ServerController : IAsyncDisposable
     private async Task FinishTailAsync()
     {
         if (tailCancel is null) return;
-        tailCancel.Cancel(); if (tailTask is not null) await tailTask; tailCancel.Dispose(); tailCancel = null; tailTask = null;
+        // The tail ends by cancellation, so its OperationCanceledException is the normal end, not a
+        // failure of the stop or start that waits for it.
+        tailCancel.Cancel(); if (tailTask is not null) try { await tailTask; } catch (OperationCanceledException) { } tailCancel.Dispose(); tailCancel = null; tailTask = null;
     }
     public async ValueTask DisposeAsync() { await FinishTailAsync(); Process? p; lock (sync) { p = process; process = null; parser = new(); } p?.Dispose(); lifecycle.Dispose(); }
 }
