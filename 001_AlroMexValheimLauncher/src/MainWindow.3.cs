@@ -160,7 +160,7 @@ public partial class MainWindow
                 // settings check is the validation a server start runs, which throws its message.
                 string? settingsError = null; try { Core.ConfigurationValidation.Validate(Draft(), true); } catch (InvalidDataException ex) { settingsError = ex.Message; }
                 var checks = new List<(string Name, bool Ok)> { ("설정", settingsError == null), ("서버 설치", Core.SteamInstaller.IsInstalled(Draft().PathValue("install"))) }; var ok = checks.Count(c => c.Ok);
-                // Example: 3 of 4 checks passing shows "3 / 4", a progress value of 0.75, and the
+                // Example: 1 of 2 checks passing shows "1 / 2", a progress value of 0.5, and the
                 // warning text, because the counts differ.
                 body.Children.Add(Stack(T($"{ok} / {checks.Count}", 44, "#30463C", true), Progress(ok / (double)checks.Count), Gap(10), Info(checks.Count == ok ? "서버 시작 준비가 완료되었습니다." : settingsError ?? "시작 전 필요한 항목을 먼저 채워 주세요.", checks.Count != ok)));
             }

@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         sidebar.Children.Add(EditionLabel);
         sidebar.Children.Add(NavigationPanel);
 
-        var titleBar = new Grid();
+        var titleBar = new Grid { Background = System.Windows.Media.Brushes.Transparent };
         titleBar.MouseLeftButtonDown += TitleBar_Drag;
         var windowButtons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         var minimizeButton = new Button { Content = "—" };
@@ -63,6 +63,10 @@ public partial class MainWindow : Window
         titleBar.Children.Add(windowButtons);
 
         MembershipCards = new Grid();
+        // The activation card and the purchase card sit in two rows; in one cell the purchase
+        // button would cover the activation button.
+        MembershipCards.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        MembershipCards.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         ProActivationCard = new Border();
         ProActivationTitleText = new TextBlock();
         ProActivationDescriptionText = new TextBlock();
@@ -80,6 +84,7 @@ public partial class MainWindow : Window
         activationContent.Children.Add(ProCodePlaceholderButton);
         ProActivationCard.Child = activationContent;
         ProPurchaseCard = new Border();
+        Grid.SetRow(ProPurchaseCard, 1);
         PurchaseProButton = new Button { Content = "유튜브 멤버십 가입" };
         PurchaseProButton.Click += Membership_Click;
         AutomationProperties.SetAutomationId(PurchaseProButton, "pro-membership");
@@ -113,13 +118,13 @@ public partial class MainWindow : Window
         DesignRoot.Children.Add(main);
 
         ToastText = new TextBlock();
-        Toast = new Border { Child = ToastText, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom };
+        Toast = new Border { Child = ToastText, Background = B("#FAFAF5"), Padding = new Thickness(16, 10, 16, 10), Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom };
         Grid.SetColumnSpan(Toast, 2);
         DesignRoot.Children.Add(Toast);
 
-        Modal = new Grid { Visibility = Visibility.Collapsed };
+        Modal = new Grid { Visibility = Visibility.Collapsed, Background = B("#80152B2E") };
         Grid.SetColumnSpan(Modal, 2);
-        ModalCard = new Border { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        ModalCard = new Border { Background = B("#FAFAF5"), Padding = new Thickness(28), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         var modalContent = new StackPanel();
         ModalEditionLabel = new TextBlock();
         ModalTitle = new TextBlock();

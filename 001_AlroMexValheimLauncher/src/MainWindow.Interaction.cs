@@ -216,8 +216,8 @@ public partial class MainWindow : Window
 
     private UIElement LiveServerIllustration(Func<StatusScene>? source = null, bool compact = false)
     {
-        // The default source dereferences runtime with `!`, so a call without a source needs
-        // runtime to be set.
+        // The default source, cp.aey, reads the live runtime through R, so a call without a source
+        // needs runtime to be set.
         source ??= new cp { aex = this }.aey;
         var art = new Image { Width = 40, Height = 40, Stretch = Stretch.Uniform }; AutomationProperties.SetAutomationId(art, "server-state-art");
         var iconTile = new Border { Width = 58, Height = 58, CornerRadius = new(12), BorderBrush = B("#D8D9C9"), BorderThickness = new(1), Child = art, Background = B("#EEF0E8"), VerticalAlignment = VerticalAlignment.Center };
