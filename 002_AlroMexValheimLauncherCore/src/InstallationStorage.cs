@@ -26,7 +26,9 @@ public static class InstallationStorage
 
     /// <summary>
     /// Copies the world files and the server log into the profile's folder in the new install's
-    /// t2-data and returns that folder, which the caller removes if the change fails. The originals stay where they are.
+    /// t2-data and returns that folder, which the caller removes if the change fails; a copy that
+    /// fails itself removes what it wrote, so a retry finds the folder empty. The originals stay
+    /// where they are.
     /// </summary>
     public static async Task<string> CopyAsync(ServerProfile current, ServerProfile candidate, CancellationToken ct)
     {
@@ -35,8 +37,12 @@ public static class InstallationStorage
         SafeFiles.ValidateDirectory(install);
         if (Directory.Exists(staging) && SafeFiles.Files(staging).Any()) throw new IOException("새 설치 폴더의 t2-data에 이 프로필의 데이터가 이미 있습니다. 기존 데이터를 옮기거나 다른 폴더를 선택하세요.");
         if (SafeFiles.Contains(current.PathValue("savedir"), staging)) throw new IOException("새 저장 경로가 기존 저장 폴더 안에 있습니다.");
-        await SafeFiles.CopyDirectoryAsync(current.PathValue("savedir"), candidate.PathValue("savedir"), ct);
-        if (File.Exists(current.PathValue("logFile"))) await SafeFiles.CopyFileAsync(current.PathValue("logFile"), candidate.PathValue("logFile"), ct);
+        try
+        {
+            await SafeFiles.CopyDirectoryAsync(current.PathValue("savedir"), candidate.PathValue("savedir"), ct);
+            if (File.Exists(current.PathValue("logFile"))) await SafeFiles.CopyFileAsync(current.PathValue("logFile"), candidate.PathValue("logFile"), ct);
+        }
+        catch { SafeFiles.RemoveStaging(Path.GetDirectoryName(staging)!, staging); throw; }
         return staging;
     }
 }
