@@ -73,7 +73,7 @@ public static class ConfigurationValidation
     public static void WorldName(string name)
     {
         if (string.IsNullOrWhiteSpace(name)) throw new InvalidDataException("월드 이름을 입력해 주세요.");
-        if (name.IndexOfAny(InvalidNameCharacters) >= 0 || name.Trim() != name || name.EndsWith('.')) throw new InvalidDataException("월드 이름에 파일 이름으로 쓸 수 없는 문자가 있습니다.");
+        if (name.IndexOfAny(InvalidNameCharacters) >= 0) throw new InvalidDataException("월드 이름에 파일 이름으로 쓸 수 없는 문자가 있습니다.");
     }
 
     /// <summary>
