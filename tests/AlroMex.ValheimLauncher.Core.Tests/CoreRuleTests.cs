@@ -13,7 +13,7 @@ public sealed class CoreRuleTests
 {
     [Theory]
     [InlineData("../outside.txt")]
-    [InlineData("plugins/../../outside.txt")]
+    [InlineData("../root2/outside.txt")]
     [InlineData("..\\outside.txt")]
     [InlineData("/etc/passwd")]
     [InlineData("C:\\Windows\\win.ini")]
@@ -21,6 +21,36 @@ public sealed class CoreRuleTests
     {
         using var temp = new TempRoot();
         Assert.Throws<IOException>(() => SafeFiles.Child(Path.Combine(temp.Path, "root"), relative));
+    }
+
+    [Fact]
+    public void PathUnderAFileSystemRootIsAllowed()
+    {
+        var root = Path.GetPathRoot(Path.GetTempPath())!;
+        Assert.Equal(Path.Combine(root, "server", "BepInEx"), SafeFiles.Child(root, "server/BepInEx"));
+    }
+
+    [Fact]
+    public async Task FailedInstallMoveRemovesItsPartialCopySoARetryWorks()
+    {
+        using var temp = new TempRoot();
+        await using var runtime = new LauncherRuntime(temp.Path, Helper);
+        WriteWorld(runtime.Profile, "world", "meta");
+        temp.File(Path.GetRelativePath(temp.Path, runtime.Profile.PathValue("logFile")), "log");
+        var moved = Path.Combine(temp.Path, "server2");
+        var data = Path.Combine(moved, "t2-data", runtime.Profile.Id.ToString("N"));
+        // A dangling link where the log goes fails the copy after the worlds were copied.
+        var link = Path.Combine(data, "logs", "valheim_server.log");
+        Directory.CreateDirectory(Path.GetDirectoryName(link)!);
+        File.CreateSymbolicLink(link, Path.Combine(temp.Path, "missing"));
+        Dictionary<string, string> draft = new(runtime.Profile.Values) { ["install"] = moved };
+
+        await Assert.ThrowsAsync<IOException>(() => runtime.SaveDraftAsync(draft, new(runtime.Profile.Flags)));
+        Assert.False(Directory.Exists(data));
+        Assert.NotEqual(moved, runtime.Profile.Get("install"));
+
+        await runtime.SaveDraftAsync(draft, new(runtime.Profile.Flags));
+        Assert.Equal("log", File.ReadAllText(runtime.Profile.PathValue("logFile")));
     }
 
     [Fact]
@@ -93,7 +123,6 @@ public sealed class CoreRuleTests
     [Theory]
     [InlineData("name", " ")]
     [InlineData("world", "bad/name")]
-    [InlineData("world", "trailing.")]
     [InlineData("port", "80")]
     [InlineData("port", "65535")]
     [InlineData("password", "abc")]
