@@ -42,16 +42,16 @@ public sealed class ServerProfile
     public ServerProfile Clone() => JsonSerializer.Deserialize<ServerProfile>(JsonSerializer.Serialize(this, ConfigurationStore.JsonOptions), ConfigurationStore.JsonOptions)!;
 
     /// <summary>
-    /// A fresh profile that passes validation: crossplay on, the server installed in root/server,
-    /// world and log data following the install folder (t2-data/<id>), and backups kept per profile
-    /// under root/backups.
+    /// A fresh profile that passes validation: crossplay on with an instance id of its own, the
+    /// server installed in root/server, world and log data following the install folder
+    /// (t2-data/<id>), and backups kept per profile under root/backups.
     /// </summary>
     public static ServerProfile Create(string root, string label)
     {
         var profile = new ServerProfile { Label = label };
         profile.Values = new()
         {
-            ["name"] = "Valheim Server", ["world"] = "Dedicated", ["password"] = "", ["port"] = "2456", ["instanceid"] = "1",
+            ["name"] = "Valheim Server", ["world"] = "Dedicated", ["password"] = "", ["port"] = "2456", ["instanceid"] = profile.Id.ToString("N")[..8],
             ["install"] = Path.Combine(Path.GetFullPath(root), "server"), ["backupPath"] = Path.Combine(Path.GetFullPath(root), "backups", profile.Id.ToString("N")),
             ["branch"] = "public", ["saveinterval"] = "1800", ["backups"] = "4", ["backupshort"] = "7200", ["backuplong"] = "43200",
             ["preset"] = "Normal", ["compression"] = "ZIP", ["retention"] = "30", ["retry"] = "3", ["retryDelay"] = "30"
