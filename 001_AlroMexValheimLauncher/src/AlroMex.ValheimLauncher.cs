@@ -158,6 +158,7 @@ public partial class MainWindow
         var download = (Button)template.Template.FindName("GuideDownload", template);
         var bepInEx = (Button)template.Template.FindName("GuideBepInEx", template);
         var bepInExHelp = (Button)template.Template.FindName("GuideBepInExHelp", template);
+        var thunderstore = (Button)template.Template.FindName("GuideThunderstore", template);
         var select = (Button)template.Template.FindName("GuideSelect", template);
 
         // Reads the server and job state fresh on every call. Only the status line and the
@@ -173,6 +174,7 @@ public partial class MainWindow
         download.Click += OpenBepInExDownloadClick;
         bepInEx.Click += OpenBepInExDownloadClick;
         bepInExHelp.Click += ShowBepInExHelpClick;
+        thunderstore.Click += OpenThunderstoreClick;
         select.Click += SelectBepInExZipClick;
         update();
         // Registering update in liveBindings lets the status text be refreshed later without

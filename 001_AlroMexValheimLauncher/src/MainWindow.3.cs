@@ -252,13 +252,12 @@ public partial class MainWindow
     /// </summary>
     private System.Threading.Tasks.Task ManageLiveWorld(WorldInfo world)
     {
-        // Cloning creates a new profile whose world is the file name without its extension. Each
-        // sidecar file is copied into the worlds_local folder of the clone's save folder, where the
-        // server and WorldService keep worlds, with ".old" removed from its name, so "Saga.db.old"
-        // arrives as "Saga.db". `File.Create` overwrites a file already there.
+        // Clone and rename run through eh, which gives the copy its own folders and reloads the
+        // draft after a rename.
+        var actions = new eh { ajg = this, world = world };
         ShowDialog(world.Name, "원본 파일을 보존하면서 월드를 관리하세요.", Stack(Pair("크기", Core.SafeFiles.FormatBytes(world.Size)), Gap(12), Matrix(2,
-            LiveButton("월드 내보내기", async () => { var dest = SaveFile(world.Name + ".fwl", "Valheim 월드|*.fwl"); if (dest != null) { R.Worlds.Export(R.Profile, world, dest); ToastMessage("월드를 내보냈습니다."); HideDialog(); } }, null, false, null, true, true), LiveButton("새 프로필로 복제", () => AskText("복제 프로필", "복제본 이름", world.Name + " 테스트", async name => { await R.MutateProAsync("월드 복제", ct => { var source = R.Profile; var clone = Core.ServerProfile.Create(R.Store.Root, name); clone.Values["world"] = Path.GetFileNameWithoutExtension(world.Name); R.Configuration.Profiles.Add(clone); var worldsFolder = Directory.CreateDirectory(Path.Combine(clone.PathValue("savedir"), "worlds_local")).FullName; foreach (var file in R.Worlds.SidecarFiles(source, world)) { var destination = Path.Combine(worldsFolder, Path.GetFileName(file.Replace(".old", ""))); using var input = File.OpenRead(file); using var output = File.Create(destination); input.CopyTo(output); } return System.Threading.Tasks.Task.CompletedTask; }); ToastMessage("서버를 끈 상태에서 시험 서버 프로필로 전환해 주세요."); }), null, false, null, true, true),
-            LiveButton("이름 변경", () => AskText("이름 변경", "새 파일 이름", world.Name, async name => { await R.MutateProAsync("월드 이름 변경", ct => R.Worlds.RenameAsync(R.Profile, world, name, ct)); HideDialog(); }), null, false, null, true, true), LiveButton("월드 삭제", () => ConfirmLive("월드 삭제", "휴지통 보관 없이 선택한 월드의 .fwl·.db 백업 파일을 영구 삭제합니다.", async () => { await R.MutateProAsync("월드 삭제", ct => R.Worlds.DeleteAsync(R.Profile, world, ct)); HideDialog(); }), "Danger", false, null, true, true)
+            LiveButton("월드 내보내기", async () => { var dest = SaveFile(world.Name + ".fwl", "Valheim 월드|*.fwl"); if (dest != null) { R.Worlds.Export(R.Profile, world, dest); ToastMessage("월드를 내보냈습니다."); HideDialog(); } }, null, false, null, true, true), LiveButton("새 프로필로 복제", async () => { await actions.DuplicateWorldAsync(); ToastMessage("서버를 끈 상태에서 시험 서버 프로필로 전환해 주세요."); }, null, false, null, true, true),
+            LiveButton("이름 변경", () => AskText("이름 변경", "새 파일 이름", world.Name, actions.ajp), null, false, null, true, true), LiveButton("월드 삭제", () => ConfirmLive("월드 삭제", "휴지통 보관 없이 선택한 월드의 .fwl·.db 백업 파일을 영구 삭제합니다.", async () => { await R.MutateProAsync("월드 삭제", ct => R.Worlds.DeleteAsync(R.Profile, world, ct)); HideDialog(); }), "Danger", false, null, true, true)
         )), "확인", null, 580);
         return System.Threading.Tasks.Task.CompletedTask;
     }

@@ -41,10 +41,9 @@ public sealed class WorldService(Action? authorize = null)
     }
 
     /// <summary>
-    /// The world's files that exist, the server's .old backups first, so a caller copying them to
-    /// names without ".old" ends with the current .fwl and .db.
+    /// The world's files that exist, with the server's .old backups.
     /// </summary>
-    public IReadOnlyList<string> SidecarFiles(ServerProfile profile, WorldInfo world)
+    IReadOnlyList<string> SidecarFiles(ServerProfile profile, WorldInfo world)
     {
         var folder = Folder(profile);
         return Extensions.Select(e => WorldFile(folder, world.Name, e)).Where(File.Exists).ToArray();

@@ -41,8 +41,7 @@ public sealed class WorldAndPermissionTests : IDisposable
         var midgard = Assert.Single(worlds.List(profile));
         Assert.Equal("Midgard", midgard.Name);
         Assert.Equal("Midgard", profile.Get("world"));
-        // The server's .old backup comes first, so copying in order ends with the current files.
-        Assert.Equal(["Midgard.db.old", "Midgard.fwl", "Midgard.db"], worlds.SidecarFiles(profile, midgard).Select(Path.GetFileName));
+        Assert.Equal(["Midgard.db", "Midgard.db.old", "Midgard.fwl"], Directory.GetFiles(Worlds).Select(Path.GetFileName).Order());
 
         var export = Path.Combine(root, "out", "Copy.fwl");
         Directory.CreateDirectory(Path.GetDirectoryName(export)!);
@@ -83,7 +82,7 @@ public sealed class WorldAndPermissionTests : IDisposable
         World(Worlds, "Midgard");
         var saga = worlds.List(profile).Single(w => w.Name == "Saga");
         await Assert.ThrowsAsync<IOException>(() => worlds.RenameAsync(profile, saga, "MIDGARD"));
-        Assert.Equal(3, worlds.SidecarFiles(profile, saga).Count);
+        Assert.Equal(3, Directory.GetFiles(Worlds, "Saga.*").Length);
     }
 
     // Names the server cannot use as a file name, and names leaving worlds_local, are refused
