@@ -163,10 +163,11 @@ namespace AlroMex.ValheimLauncher
         private void ImportWorld() => ShowDialog("월드 가져오기", "게임에서 만든 월드나 이전 서버의 월드를 가져오는 흐름입니다.", Stack(Field("가져올 월드 폴더 또는 백업 경로", "importPath", "전체 월드 데이터와 메타데이터를 함께 확인합니다.", @"D:\ValheimBackup\MyWorld"), Gap(12), Info("실제 파일 선택·구조 검사·복사는 아직 연결하지 않았습니다.")), "가져오기 예시", () => { HideDialog(); ToastMessage("경로 선택 → 구조 검사 → 이름 충돌 확인 → 복사의 목업 흐름입니다."); });
 
         /// <summary>
-        /// A copy's name is the original name plus "_copy_" plus the current list count, so copying
-        /// "Alpha" while 3 worlds exist adds "Alpha_copy_3" with the same size.
+        /// A copy's name is the original name plus "_copy_" plus the first number from the current
+        /// list count that no listed world uses, so copying "Alpha" while 3 worlds exist adds
+        /// "Alpha_copy_3" with the same size, and "Alpha_copy_4" if that name is taken.
         /// </summary>
-        private void ManageWorld(WorldSample world) => ShowDialog(world.Name + " 관리", "월드별 관리 작업을 선택하세요.", Stack(Pair("월드 크기", world.Size, "#3C5148"), Pair("최근 저장", world.Updated, "#3C5148"), Gap(12), Actions(Btn("이름 변경", () => Preview("월드 이름 변경", "메타데이터 및 파일 이름 일관성을 검사한 뒤 변경하는 흐름입니다.")), Btn("복제", () => Confirm("월드 복제", "선택한 월드의 샘플 복사본을 추가합니다.", () => state.Worlds.Add(new WorldSample(world.Name + "_copy_" + state.Worlds.Count, "복제된 샘플", world.Size, "방금")))), Btn("삭제", () => DeleteWorld(world), "Danger"))), "확인");
+        private void ManageWorld(WorldSample world) => ShowDialog(world.Name + " 관리", "월드별 관리 작업을 선택하세요.", Stack(Pair("월드 크기", world.Size, "#3C5148"), Pair("최근 저장", world.Updated, "#3C5148"), Gap(12), Actions(Btn("이름 변경", () => Preview("월드 이름 변경", "메타데이터 및 파일 이름 일관성을 검사한 뒤 변경하는 흐름입니다.")), Btn("복제", () => Confirm("월드 복제", "선택한 월드의 샘플 복사본을 추가합니다.", () => state.Worlds.Add(new WorldSample(Enumerable.Range(state.Worlds.Count, state.Worlds.Count + 1).Select(n => world.Name + "_copy_" + n).First(name => !state.Worlds.Any(w => w.Name.Equals(name, System.StringComparison.OrdinalIgnoreCase))), "복제된 샘플", world.Size, "방금")))), Btn("삭제", () => DeleteWorld(world), "Danger"))), "확인");
 
         /// <summary>
         /// The current world can't be deleted. Any other world is removed from the list by
