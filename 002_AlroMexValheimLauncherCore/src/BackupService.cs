@@ -190,21 +190,26 @@ public sealed class BackupService(Action? authorize = null)
         // CreateAsync, so it can fail and stop the restore.
         if (Directory.Exists(target) && SafeFiles.Files(target).Any()) await CreateAsync(profile, "복원 전 보호 백업", log, ct);
         var staging = target + ".restore-" + Guid.NewGuid().ToString("N");
-        if (File.Exists(backup.Path)) await SafeFiles.ExtractZipAsync(backup.Path, staging, ct); else await SafeFiles.CopyDirectoryAsync(backup.Path, staging, ct);
-        // The extracted copy is verified again, which catches damage during extraction or copy.
-        await VerifyAsync(new BackupInfo(staging, manifest, backup.Size), ct);
-        var settings = Path.Combine(staging, "profile.json");
-        // Every failure up to here leaves the live save folder untouched.
-        if (!File.Exists(settings) || new FileInfo(settings).Length > 1_000_000) throw new InvalidDataException("백업의 profile.json을 확인할 수 없어 복원을 중단했습니다. 현재 월드는 변경하지 않았습니다.");
-        var incoming = JsonSerializer.Deserialize<ServerProfile>(await File.ReadAllTextAsync(settings, ct), ConfigurationStore.JsonOptions) ?? throw new InvalidDataException("백업 설정 형식이 올바르지 않습니다.");
-        // Settings are applied to a clone and validated before the swap, so an invalid profile
-        // never goes along with swapped data.
-        var restored = profile.Clone(); WorldOptions.RestoreSettings(incoming, restored); restored.Values["world"] = manifest.World; ConfigurationValidation.Validate(restored, false); ct.ThrowIfCancellationRequested();
-        var rollback = target + ".before-restore-" + DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss-ffff");
-        // The old folder is kept under a timestamped name. If the second move fails, it is moved
-        // back so target is never left missing.
-        try { if (Directory.Exists(target)) Directory.Move(target, rollback); Directory.Move(Path.Combine(staging, "data"), target); } catch { if (!Directory.Exists(target) && Directory.Exists(rollback)) Directory.Move(rollback, target); throw; }
-        profile.Values = restored.Values; profile.Flags = restored.Flags; log("복원 완료 · 이전 저장 폴더 보존: " + rollback);
+        // The staging copy is removed once the restore ends, whether it succeeded or failed.
+        try
+        {
+            if (File.Exists(backup.Path)) await SafeFiles.ExtractZipAsync(backup.Path, staging, ct); else await SafeFiles.CopyDirectoryAsync(backup.Path, staging, ct);
+            // The extracted copy is verified again, which catches damage during extraction or copy.
+            await VerifyAsync(new BackupInfo(staging, manifest, backup.Size), ct);
+            var settings = Path.Combine(staging, "profile.json");
+            // Every failure up to here leaves the live save folder untouched.
+            if (!File.Exists(settings) || new FileInfo(settings).Length > 1_000_000) throw new InvalidDataException("백업의 profile.json을 확인할 수 없어 복원을 중단했습니다. 현재 월드는 변경하지 않았습니다.");
+            var incoming = JsonSerializer.Deserialize<ServerProfile>(await File.ReadAllTextAsync(settings, ct), ConfigurationStore.JsonOptions) ?? throw new InvalidDataException("백업 설정 형식이 올바르지 않습니다.");
+            // Settings are applied to a clone and validated before the swap, so an invalid profile
+            // never goes along with swapped data.
+            var restored = profile.Clone(); WorldOptions.RestoreSettings(incoming, restored); restored.Values["world"] = manifest.World; ConfigurationValidation.Validate(restored, false); ct.ThrowIfCancellationRequested();
+            var rollback = target + ".before-restore-" + DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss-ffff");
+            // The old folder is kept under a timestamped name. If the second move fails, it is moved
+            // back so target is never left missing.
+            try { if (Directory.Exists(target)) Directory.Move(target, rollback); Directory.Move(Path.Combine(staging, "data"), target); } catch { if (!Directory.Exists(target) && Directory.Exists(rollback)) Directory.Move(rollback, target); throw; }
+            profile.Values = restored.Values; profile.Flags = restored.Flags; log("복원 완료 · 이전 저장 폴더 보존: " + rollback);
+        }
+        finally { SafeFiles.RemoveStaging(Path.GetDirectoryName(target)!, staging); }
     }
 
     public void MoveToTrash(ServerProfile profile, BackupInfo backup)

@@ -108,14 +108,15 @@ public sealed class ServerController : IAsyncDisposable
             // shown for the new one.
             lock (sync) { parser = new(); runningProfile = profile.Clone(); started = DateTimeOffset.Now; stopping = false; state = "서버 시작 중"; }
             var launched = ProcessTools.StartServer(Path.Combine(profile.PathValue("install"), "valheim_server.exe"), ServerArguments.Build(profile, false, allowWorldModifiers?.Invoke() ?? true), profile.PathValue("install"));
-            lock (sync) process = launched;
+            // The last run's process has exited; it is released once the new one replaces it.
+            Process? previous; lock (sync) { previous = process; process = launched; } previous?.Dispose();
             launched.Exited += (_, _) =>
             {
                 // An exit event from an older process is ignored once another process has replaced
                 // it. It can neither reset the parser nor change the state shown for the newer
                 // run.
-                bool wasStopping; lock (sync) { if (!ReferenceEquals(process, launched)) return; wasStopping = stopping; state = wasStopping ? "서버 중지" : "서버 종료 · 로그 확인"; parser = new(); stopping = false; }
-                AddLog(wasStopping ? "INFO" : "ERROR", "서버 프로세스 종료 · 코드 " + launched.ExitCode); Exited?.Invoke(wasStopping); Changed?.Invoke();
+                bool wasStopping; int code; lock (sync) { if (!ReferenceEquals(process, launched)) return; wasStopping = stopping; code = launched.ExitCode; state = wasStopping ? "서버 중지" : "서버 종료 · 로그 확인"; parser = new(); stopping = false; }
+                AddLog(wasStopping ? "INFO" : "ERROR", "서버 프로세스 종료 · 코드 " + code); Exited?.Invoke(wasStopping); Changed?.Invoke();
             };
             // Events are enabled only after the handler is attached, so an early exit is not
             // missed.

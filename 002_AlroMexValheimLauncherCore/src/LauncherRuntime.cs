@@ -390,7 +390,9 @@ public sealed class LauncherRuntime : IAsyncDisposable
                 Save();
             }, ct);
         }
-        catch (InvalidOperationException) when (Busy) { }
+        // A refused lock skips this tick, also when its holder names no operation (a draft save
+        // or a profile switch), so the scheduler loop keeps running.
+        catch (InvalidOperationException) { }
     }
     public Task ExecuteScheduleAsync(ScheduledOperation schedule, CancellationToken ct = default) =>
         ExecuteProAsync("예약 " + schedule.Action, token =>

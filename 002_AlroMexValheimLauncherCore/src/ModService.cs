@@ -298,16 +298,17 @@ public sealed class ModService(Action? authorize = null)
         bool wasEnabled = old.Enabled;
         // Validation runs for the replacement against the list without the old package before the
         // old one is disabled, so dependents never see their requirement missing. The old package
-        // is then disabled without the dependents check.
-        if (wasEnabled)
-        {
-            // Preserve dependency safety instead of temporarily disabling a required mod.
-            ModValidation.Disable(old, List(profile), replacement);
-            ModValidation.Enable(profile, replacement, SafeFiles.Child(Root(profile), replacement.Id.ToString("N") + "/files"), List(profile).Where(p => p.Id != old.Id).ToArray());
-            await SetEnabledCoreAsync(profile, old, false, ct, false);
-        }
+        // is then disabled without the dependents check. Any failure puts the old package back and
+        // removes the replacement from the store.
         try
         {
+            if (wasEnabled)
+            {
+                // Preserve dependency safety instead of temporarily disabling a required mod.
+                ModValidation.Disable(old, List(profile), replacement);
+                ModValidation.Enable(profile, replacement, SafeFiles.Child(Root(profile), replacement.Id.ToString("N") + "/files"), List(profile).Where(p => p.Id != old.Id).ToArray());
+                await SetEnabledCoreAsync(profile, old, false, ct, false);
+            }
             if (wasEnabled) { await SetEnabledAsync(profile, replacement, true, ct); }
             Remove(profile, old);
         }
@@ -315,6 +316,7 @@ public sealed class ModService(Action? authorize = null)
         {
             if (replacement.Enabled) { await SetEnabledCoreAsync(profile, replacement, false, CancellationToken.None, false); }
             if (wasEnabled) { await SetEnabledAsync(profile, old, true, CancellationToken.None); }
+            Remove(profile, replacement);
             throw;
         }
     }
@@ -354,8 +356,9 @@ public sealed class ModService(Action? authorize = null)
             }
             string temp = archive + "." + Guid.NewGuid().ToString("N") + ".partial";
             // The zip is built under a unique ".partial" name and only moved over the target after
-            // it completes, so a cancelled or failed export never replaces an existing archive.
-            await Task.Run(() => ZipFile.CreateFromDirectory(staging, temp), ct); ct.ThrowIfCancellationRequested(); File.Move(temp, archive, true);
+            // it completes, so a cancelled or failed export never replaces an existing archive and
+            // leaves no partial file behind.
+            try { await Task.Run(() => ZipFile.CreateFromDirectory(staging, temp), ct); ct.ThrowIfCancellationRequested(); File.Move(temp, archive, true); } catch { if (File.Exists(temp)) File.Delete(temp); throw; }
         }
         finally { SafeFiles.RemoveStaging(folder, staging); }
     }

@@ -162,6 +162,11 @@ public sealed class CoreJobTests
         Assert.False(mods.List(profile).Single(p => !p.IsLoader).Enabled);
         await mods.SetEnabledAsync(profile, package, true, CancellationToken.None);
         Assert.True(File.Exists(deployed));
+
+        // An update that can't take the old package off (its file was edited) keeps no replacement.
+        File.WriteAllText(deployed, "edited");
+        await Assert.ThrowsAsync<IOException>(() => mods.UpdateAsync(profile, package, temp.File("downloads/v2/MyPlugin.dll", "plugin 2"), CancellationToken.None));
+        Assert.Equal(2, mods.List(profile).Count);
     }
 
     [Fact]
