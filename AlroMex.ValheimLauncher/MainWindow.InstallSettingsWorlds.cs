@@ -252,12 +252,12 @@ public partial class MainWindow
     /// </summary>
     private System.Threading.Tasks.Task ManageLiveWorld(WorldInfo world)
     {
-        // Clone and rename run through eh, which gives the copy its own folders and reloads the
-        // draft after a rename.
-        var actions = new eh { ajg = this, world = world };
+        // Clone and rename run through WorldActions, which gives the copy its own folders and reloads
+        // the draft after a rename.
+        var actions = new WorldActions { window = this, world = world };
         ShowDialog(world.Name, "원본 파일을 보존하면서 월드를 관리하세요.", Stack(Pair("크기", Core.SafeFiles.FormatBytes(world.Size)), Gap(12), Matrix(2,
             LiveButton("월드 내보내기", async () => { var dest = SaveFile(world.Name + ".fwl", "Valheim 월드|*.fwl"); if (dest != null) { R.Worlds.Export(R.Profile, world, dest); ToastMessage("월드를 내보냈습니다."); HideDialog(); } }, null, false, null, true, true), LiveButton("새 프로필로 복제", async () => { await actions.DuplicateWorldAsync(); ToastMessage("서버를 끈 상태에서 시험 서버 프로필로 전환해 주세요."); }, null, false, null, true, true),
-            LiveButton("이름 변경", () => AskText("이름 변경", "새 파일 이름", world.Name, actions.ajp), null, false, null, true, true), LiveButton("월드 삭제", () => ConfirmLive("월드 삭제", "휴지통 보관 없이 선택한 월드의 .fwl·.db 백업 파일을 영구 삭제합니다.", async () => { await R.MutateProAsync("월드 삭제", ct => R.Worlds.DeleteAsync(R.Profile, world, ct)); HideDialog(); }), "Danger", false, null, true, true)
+            LiveButton("이름 변경", () => AskText("이름 변경", "새 파일 이름", world.Name, actions.RenameTo), null, false, null, true, true), LiveButton("월드 삭제", () => ConfirmLive("월드 삭제", "휴지통 보관 없이 선택한 월드의 .fwl·.db 백업 파일을 영구 삭제합니다.", async () => { await R.MutateProAsync("월드 삭제", ct => R.Worlds.DeleteAsync(R.Profile, world, ct)); HideDialog(); }), "Danger", false, null, true, true)
         )), "확인", null, 580);
         return System.Threading.Tasks.Task.CompletedTask;
     }

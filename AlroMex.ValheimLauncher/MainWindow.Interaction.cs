@@ -216,9 +216,9 @@ public partial class MainWindow : Window
 
     private UIElement LiveServerIllustration(Func<StatusScene>? source = null, bool compact = false)
     {
-        // The default source, cp.aey, reads the live runtime through R, so a call without a source
-        // needs runtime to be set.
-        source ??= new cp { aex = this }.aey;
+        // The default source, StatusPanel.CurrentScene, reads the live runtime through R, so a call
+        // without a source needs runtime to be set.
+        source ??= new StatusPanel { window = this }.CurrentScene;
         var art = new Image { Width = 40, Height = 40, Stretch = Stretch.Uniform }; AutomationProperties.SetAutomationId(art, "server-state-art");
         var iconTile = new Border { Width = 58, Height = 58, CornerRadius = new(12), BorderBrush = B("#D8D9C9"), BorderThickness = new(1), Child = art, Background = B("#EEF0E8"), VerticalAlignment = VerticalAlignment.Center };
         var title = T("", 21, "#263F36", true); AutomationProperties.SetAutomationId(title, "server-state-title");

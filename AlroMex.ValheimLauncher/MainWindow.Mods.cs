@@ -263,11 +263,12 @@ public partial class MainWindow
         // Starts empty and is assigned inside the mutation lambda, so it stays empty if the
         // install produces no results.
         IReadOnlyList<ModInstallResult> results = Array.Empty<ModInstallResult>();
-        // bb installs the picked files through Mods.InstallFilesAsync and logs its progress.
-        var install = new bb { zo = this, picker = picker };
+        // ModInstallRun installs the picked files through Mods.InstallFilesAsync and logs its
+        // progress.
+        var install = new ModInstallRun { window = this, picker = picker };
         try
         {
-            await R.MutateProAsync("모드 설치", async ct => { await install.zq(ct); results = install.results; }, true);
+            await R.MutateProAsync("모드 설치", async ct => { await install.InstallAsync(ct); results = install.results; }, true);
         }
         catch { Navigate("mods"); throw; }
         Navigate("mods");
@@ -276,7 +277,7 @@ public partial class MainWindow
         int enabled = results.Count(r => r.Enabled);
         ShowDialog("모드 설치 결과", $"사용 준비 {enabled}개 · 확인 필요 {results.Count - enabled}개", new ScrollViewer
         { MaxHeight = 360, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            Content = Stack(results.Select(install.zs).ToArray()) }, width: 580);
+            Content = Stack(results.Select(install.ResultBlock).ToArray()) }, width: 580);
     }
 
     /// <summary>

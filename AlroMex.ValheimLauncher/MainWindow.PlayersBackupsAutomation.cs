@@ -121,7 +121,7 @@ public partial class MainWindow : Window
         var items = R.Backups.List(R.Profile);
         // Each row offers verify (the result is shown as a toast), restore and delete. Restore and
         // delete run only after a confirmation dialog.
-        var rows = items.Select(b => new UIElement[] { Stack(T(b.Manifest.Created.ToString("yyyy.MM.dd HH:mm"), 13, "#243239", false), T(b.Manifest.Kind, 11, "#243239", false)), T(b.Manifest.World, 13, "#243239", false), T(SafeFiles.FormatBytes(b.Size), 14, "#243239", false), Actions(LiveButton("검증", new bo { b = b, abb = this }.abg, null, true), LiveButton("복원", new bo { b = b, abb = this }.abi, null, true, null, true, true), LiveButton("삭제", new bo { b = b, abb = this }.abk, null, true)) });
+        var rows = items.Select(b => new UIElement[] { Stack(T(b.Manifest.Created.ToString("yyyy.MM.dd HH:mm"), 13, "#243239", false), T(b.Manifest.Kind, 11, "#243239", false)), T(b.Manifest.World, 13, "#243239", false), T(SafeFiles.FormatBytes(b.Size), 14, "#243239", false), Actions(LiveButton("검증", new BackupActions { backup = b, window = this }.VerifyAsync, null, true), LiveButton("복원", new BackupActions { backup = b, window = this }.RestoreAsync, null, true, null, true, true), LiveButton("삭제", new BackupActions { backup = b, window = this }.DeleteAsync, null, true)) });
         // With no backups, the table is replaced by a hint. The retention action goes through
         // ConfirmLive before ApplyRetention runs.
         return Stack(Card("백업 기록", "월드 · 권한 파일 · 저장 데이터 전체", items.Count == 0 ? Info("아직 백업이 없습니다. 서버를 실행하거나 월드를 가져온 뒤 첫 백업을 만들어주세요.", false) : Table(["시점 · 유형", "월드", "크기", "작업"], rows, [2, 1.2, .8, 2.4]), "\uE8A5"), Gap(18), Columns(Card("백업 정책", "BACKUP POLICY", Stack(LivePath("백업 폴더", "backupPath", true), Gap(), Matrix(2, Field("보관 기간 · 일", "retention"), Select("보관 형식", "compression", ["ZIP", "폴더"])), Actions(LiveButton("정책 저장", SaveLiveAsync, "Primary", true), LiveButton("기간 지난 백업 정리", () => ConfirmLive("백업 정리", "가장 최근 백업은 유지하고 보관 기간이 지난 백업을 trash로 이동합니다.", () => R.MutateProAsync("백업 정리", ct => { R.Backups.ApplyRetention(R.Profile); return Task.CompletedTask; }, false)), null, true))), "\uE8A5"), Card("복원 · 외부 보관", "백업 자체를 검증한 후 복원합니다.", Stack(Info("다른 PC의 T2 백업은 ZIP 가져오기로 검증·등록한 후 복원하세요. 복원 후 이전 저장 폴더도 .before-restore 이름으로 남습니다.", false), Gap(), LiveButton("백업 보관함 열기", () => OpenLocation(Path.Combine(R.Profile.PathValue("backupPath"), "trash"))), Gap(), LiveButton("예약 백업 설정", () => { Navigate("automation"); return Task.CompletedTask; }, null, false, null, false)), "\uE8A5"), 1, 1));
@@ -237,9 +237,9 @@ public partial class MainWindow : Window
     {
         // Treats every button on a pro page as a pro action.
         pro = pro || IsProPage(page);
-        // The click goes through bt: a stop-requiring action first meets the running-server guard,
-        // then UiAsync runs it and catches and shows all errors itself.
-        var button = Btn(label, new bt { acg = this, action = action, pro = pro, refresh = refresh, requiresStopped = requiresStopped }.ach, style);
+        // The click goes through ButtonBinding: a stop-requiring action first meets the running-server
+        // guard, then UiAsync runs it and catches and shows all errors itself.
+        var button = Btn(label, new ButtonBinding { window = this, action = action, pro = pro, refresh = refresh, requiresStopped = requiresStopped }.Click, style);
         void Sync()
         {
             // A stop-requiring button is enabled only while no server process runs, as the core's
