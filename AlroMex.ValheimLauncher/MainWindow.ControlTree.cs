@@ -154,38 +154,38 @@ public partial class MainWindow : Window
         PageHost.Content = LiveModifiers(); PageModeLabel.Text = "UI CHECK";
         UpdateLayout();
         Check(Descendants<ComboBox>(PageHost).Count() == 6 && Descendants<CheckBox>(PageHost).Count() == 5, "World UI: seven presets, five modifier selectors and five rules including fire", checks);
-        Check(((CollectionView)field<ComboBox>("field-preset").Items).Count == 7 && field<Expander>("advanced-world-options").IsExpanded, "World UI: advanced settings start expanded", checks);
+        Check(((CollectionView)FindControl<ComboBox>("field-preset").Items).Count == 7 && FindControl<Expander>("advanced-world-options").IsExpanded, "World UI: advanced settings start expanded", checks);
         // Each capture uses an explicit pixel size; the 1366x768 shot checks that the expanded
         // section still fits a smaller window.
         SaveCapture(Path.Combine(directory, "world-options.png"), 1672, 941);
-        Check(PageScroller.ScrollableHeight > 0 && field<Expander>("advanced-world-options").IsExpanded,
+        Check(PageScroller.ScrollableHeight > 0 && FindControl<Expander>("advanced-world-options").IsExpanded,
             "World UI: expanded advanced settings are accessible by scrolling", checks);
         SaveCapture(Path.Combine(directory, "world-options-1366x768.png"), 1366, 768);
-        field<ComboBox>("field-preset").SelectedValue = "Immersive";
+        FindControl<ComboBox>("field-preset").SelectedValue = "Immersive";
         UpdateLayout();
-        Check(field<CheckBox>("toggle-fire").IsChecked == true && field<CheckBox>("toggle-nomap").IsChecked == true && ((WorldChoice)field<ComboBox>("field-portals").SelectedItem).Label.Contains("포탈 사용 안 함"), "World UI: Immersive displays inherited fire, map and portal settings", checks);
-        field<CheckBox>("toggle-fire").IsChecked = false; field<CheckBox>("toggle-nomap").IsChecked = false; field<ComboBox>("field-portals").SelectedValue = "default"; UpdateLayout();
+        Check(FindControl<CheckBox>("toggle-fire").IsChecked == true && FindControl<CheckBox>("toggle-nomap").IsChecked == true && ((WorldChoice)FindControl<ComboBox>("field-portals").SelectedItem).Label.Contains("포탈 사용 안 함"), "World UI: Immersive displays inherited fire, map and portal settings", checks);
+        FindControl<CheckBox>("toggle-fire").IsChecked = false; FindControl<CheckBox>("toggle-nomap").IsChecked = false; FindControl<ComboBox>("field-portals").SelectedValue = "default"; UpdateLayout();
         // After fire, map and portals are reset by setting the controls, resolving the draft must
         // yield no keys, proving the control events update the draft.
         Check(!WorldOptions.Resolve(Draft(), true).Keys.Any(), "World UI: actual toggle and selector events remove inherited rules", checks);
-        field<Expander>("advanced-world-options").IsExpanded = true; UpdateLayout();
+        FindControl<Expander>("advanced-world-options").IsExpanded = true; UpdateLayout();
         Check(Descendants<TextBox>(PageHost).Count() == 17, "World UI: all 17 advanced fields render", checks);
-        field<TextBox>("field-rate.playerdamage").Text = "1.25"; field<TextBox>("field-rate.eventrate").Text = "0";
+        FindControl<TextBox>("field-rate.playerdamage").Text = "1.25"; FindControl<TextBox>("field-rate.eventrate").Text = "0";
         // Multipliers are stored as percentages, so "1.25" resolves to "125" and "0" stays "0".
         Check(WorldOptions.Resolve(Draft(), true).Keys["playerdamage"] == "125" && WorldOptions.Resolve(Draft(), true).Keys["eventrate"] == "0", "World UI: edited multipliers generate server percentages", checks);
         // TranslatePoint gives the expander's top relative to PageHost, so scrolling to that Y
         // puts the section at the top of the viewport.
-        PageScroller.ScrollToVerticalOffset(field<Expander>("advanced-world-options").TranslatePoint(new Point(), PageHost).Y);
+        PageScroller.ScrollToVerticalOffset(FindControl<Expander>("advanced-world-options").TranslatePoint(new Point(), PageHost).Y);
         UpdateLayout();
         SaveCapture(Path.Combine(directory, "world-options-advanced.png"), 1672, 941);
         PageScroller.ScrollToBottom(); UpdateLayout();
         SaveCapture(Path.Combine(directory, "world-options-advanced-bottom.png"), 1672, 941);
-        field<TextBox>("field-rate.worldlevel").Text = "1.5"; UpdateLayout();
-        Check(field<TextBlock>("world-validation").Text.Contains("정수"), "World UI: invalid world level shows a validation error", checks);
-        field<Button>("reset-world-rates").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); UpdateLayout();
-        Check(!state.Values.Keys.Any(k => k.StartsWith("rate.")) && field<Expander>("advanced-world-options").IsExpanded,
+        FindControl<TextBox>("field-rate.worldlevel").Text = "1.5"; UpdateLayout();
+        Check(FindControl<TextBlock>("world-validation").Text.Contains("정수"), "World UI: invalid world level shows a validation error", checks);
+        FindControl<Button>("reset-world-rates").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); UpdateLayout();
+        Check(!state.Values.Keys.Any(k => k.StartsWith("rate.")) && FindControl<Expander>("advanced-world-options").IsExpanded,
             "World UI: advanced reset clears rates and keeps the section open", checks);
-        field<TextBox>("field-rate.playerdamage").Text = "2";
+        FindControl<TextBox>("field-rate.playerdamage").Text = "2";
         // SaveDraft must refuse with ProLicenseRequiredException; if it returns, the
         // InvalidOperationException escapes and the run fails.
         try
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
 
     private TextBox LogOutput() => Descendants<TextBox>(PageHost).Single(t => AutomationProperties.GetAutomationId(t) == "live-log-output");
     private CheckBox FollowLogs() => Descendants<CheckBox>(PageHost).Single(t => AutomationProperties.GetAutomationId(t) == "follow-live-logs");
-    private async Task RefreshLiveAndStablizeAsync()
+    private async Task RefreshLiveAndStabilizeAsync()
     {
         RefreshLive(); UpdateLayout();
         // Awaiting an empty delegate at ApplicationIdle lets queued dispatcher work finish before
@@ -221,20 +221,20 @@ public partial class MainWindow : Window
     /// </summary>
     private bool AtLogBottom() => LogOutput().VerticalOffset >= LogOutput().ExtentHeight - LogOutput().ViewportHeight - 2;
 
-    private void ToastOut(object b, EventArgs c) { Toast.Visibility = Visibility.Collapsed; toastTimer.Stop(); }
-    private void ToastTimerReset(object b, EventArgs c) { toastTimer.Stop(); }
+    private void ToastOut(object sender, EventArgs e) { Toast.Visibility = Visibility.Collapsed; toastTimer.Stop(); }
+    private void ToastTimerReset(object sender, EventArgs e) { toastTimer.Stop(); }
 
     /// <summary>
     /// Single throws when no control or more than one control carries the id, so a missing or
     /// duplicated id fails the check run.
     /// </summary>
-    private TControl field<TControl>(string id) where TControl : FrameworkElement => Descendants<TControl>(PageHost).Single(c => AutomationProperties.GetAutomationId(c) == id);
+    private TControl FindControl<TControl>(string id) where TControl : FrameworkElement => Descendants<TControl>(PageHost).Single(c => AutomationProperties.GetAutomationId(c) == id);
     /// <summary>
     /// Matches on the button's Content text, so it finds only buttons whose content converts to
     /// exactly this label.
     /// </summary>
-    private Button action(string label) => Descendants<Button>(PageHost).Single(c => c.Content?.ToString() == label);
-    private T field<T>(string id, ref bool b) where T : FrameworkElement => Descendants<T>(PageHost).Single(c => AutomationProperties.GetAutomationId(c) == id);
+    private Button FindButton(string label) => Descendants<Button>(PageHost).Single(c => c.Content?.ToString() == label);
+    private T FindControl<T>(string id, ref bool b) where T : FrameworkElement => Descendants<T>(PageHost).Single(c => AutomationProperties.GetAutomationId(c) == id);
     private void Guard(string label, List<string> checks)
     {
         // Passes only when the modal is open with the running-server warning text; the dialog is

@@ -110,8 +110,8 @@ public partial class MainWindow : Window
         Navigate("dashboard"); UpdateLayout();
         // TranslatePoint gives each button's offset inside PageHost. A smaller Y means the install
         // action sits higher on the page.
-        var installButton = action("서버 설치"); var installTop = installButton.TranslatePoint(new Point(), PageHost).Y;
-        var startButton = action("▷ 서버 시작"); var startTop = startButton.TranslatePoint(new Point(), PageHost).Y;
+        var installButton = FindButton("서버 설치"); var installTop = installButton.TranslatePoint(new Point(), PageHost).Y;
+        var startButton = FindButton("▷ 서버 시작"); var startTop = startButton.TranslatePoint(new Point(), PageHost).Y;
         Check(installTop < startTop, "Dashboard installation actions precede lifecycle actions", checks);
         // Expected to open the install-required dialog rather than start anything, since the
         // server is not installed at this point.
@@ -119,9 +119,9 @@ public partial class MainWindow : Window
         Check(ModalTitle.Text == "서버 설치 필요" && ModalDescription.Text.Contains("서버를 먼저 설치해야"), "Missing installation shows an explanation before navigation", checks);
         // A custom path is typed first, so the default-folder button must visibly overwrite it for
         // the next check to pass.
-        HideDialog(); Navigate("install"); UpdateLayout(); field<WpfTextBox>("field-install").Text = System.IO.Path.Combine(R.Store.Root, "custom-install");
-        action("기본폴더").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent));
-        Check(state.Get("install", "") == System.IO.Path.Combine(R.Store.Root, "server") && field<WpfTextBox>("field-install").Text == state.Get("install", ""), "Default folder button restores the launcher data root server path", checks);
+        HideDialog(); Navigate("install"); UpdateLayout(); FindControl<WpfTextBox>("field-install").Text = System.IO.Path.Combine(R.Store.Root, "custom-install");
+        FindButton("기본폴더").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent));
+        Check(state.Get("install", "") == System.IO.Path.Combine(R.Store.Root, "server") && FindControl<WpfTextBox>("field-install").Text == state.Get("install", ""), "Default folder button restores the launcher data root server path", checks);
         Check(!Descendants<TextBlock>(PageHost).Any(t => t.Text == "진행 상황") && !pages.Any(p => p.Key == "network"), "Removed progress section and remote panel are absent", checks);
         // Reflection sets ServerController's private process field to this process; the guard
         // checks below rely on the controller then treating the server as running. If the field is
@@ -133,20 +133,20 @@ public partial class MainWindow : Window
         try
         {
             processField.SetValue(R.Server, current); Navigate("dashboard"); UpdateLayout();
-            var name = field<WpfTextBox>("field-name"); var original = state.Get("name", "");
+            var name = FindControl<WpfTextBox>("field-name"); var original = state.Get("name", "");
             // Preview events are used because the guard must mark them Handled before the control
             // reacts. The name must stay equal to its value before the click.
             var mouse = new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left) { RoutedEvent = Mouse.PreviewMouseDownEvent };
             name.RaiseEvent(mouse); Check(mouse.Handled && state.Get("name", "") == original, "Edit guard: mouse input is blocked before changing server name", checks);
-            Guard("server-name click explains required shutdown", checks); var toggle = field<WpfCheckBox>("toggle-public");
+            Guard("server-name click explains required shutdown", checks); var toggle = FindControl<WpfCheckBox>("toggle-public");
             // KeyEventArgs needs a presentation source; FromVisual(this) supplies the window's
             // own.
             var key = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(this), Environment.TickCount, Key.Space) { RoutedEvent = Keyboard.PreviewKeyDownEvent }; toggle.RaiseEvent(key);
             Check(key.Handled, "Edit guard: keyboard toggle input is blocked", checks); Guard("public toggle explains required shutdown", checks);
-            Navigate("install"); UpdateLayout(); action("기본폴더").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); Guard("default folder button is guarded", checks);
-            action("설치시작").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); Guard("installation button is guarded without starting SteamCMD", checks);
+            Navigate("install"); UpdateLayout(); FindButton("기본폴더").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); Guard("default folder button is guarded", checks);
+            FindButton("설치시작").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); Guard("installation button is guarded without starting SteamCMD", checks);
             // A delta of 120 is one standard wheel notch.
-            var branch = field<System.Windows.Controls.ComboBox>("field-branch"); var wheel = new MouseWheelEventArgs(Mouse.PrimaryDevice, Environment.TickCount, 120) { RoutedEvent = Mouse.PreviewMouseWheelEvent }; branch.RaiseEvent(wheel);
+            var branch = FindControl<System.Windows.Controls.ComboBox>("field-branch"); var wheel = new MouseWheelEventArgs(Mouse.PrimaryDevice, Environment.TickCount, 120) { RoutedEvent = Mouse.PreviewMouseWheelEvent }; branch.RaiseEvent(wheel);
             Check(wheel.Handled, "Edit guard: branch mouse wheel is blocked", checks); Guard("branch selector explains required shutdown", checks);
             // The copy carries a changed name, so a successful save would be detectable in both
             // memory and disk.
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
             try { await R.SaveDraftAsync(beforeGuardedSettings, new Dictionary<string, bool>(R.Profile.Flags)); throw new InvalidOperationException("Running settings unexpectedly saved"); }
             catch (ServerMustBeStoppedException) { Check(R.Profile.Get("name", "") == original && R.Store.Load().Active.Get("name", "") == original, "Edit guard: core rejects running changes without altering memory or disk", checks); }
             // Clicking install again brings the guard dialog back on screen for the capture.
-            action("설치시작").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); UpdateLayout(); SaveCapture(System.IO.Path.Combine(directory, "server-edit-guard.png"), 1672, 941);
+            FindButton("설치시작").RaiseEvent(new RoutedEventArgs(WpfButton.ClickEvent)); UpdateLayout(); SaveCapture(System.IO.Path.Combine(directory, "server-edit-guard.png"), 1672, 941);
         }
         finally { processField.SetValue(R.Server, null); HideDialog(); LoadDraft(); Navigate("dashboard"); }
         Check(!R.LicenseActive, "Edit guard: QA does not grant PRO access", checks);

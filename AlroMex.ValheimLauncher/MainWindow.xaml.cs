@@ -64,7 +64,7 @@ public partial class MainWindow
     private const string ProCodePostUrl = "https://community.example/post/pro-code";
 
     /// <summary>
-    /// Every state change is followed by RefreshLiveAndStablizeAsync before its Check, so the scroll offsets and
+    /// Every state change is followed by RefreshLiveAndStabilizeAsync before its Check, so the scroll offsets and
     /// extents being read reflect the finished layout. The steps build on each other and must keep
     /// this order.
     /// </summary>
@@ -76,32 +76,32 @@ public partial class MainWindow
         // 140 lines are enough to overflow the console viewport, which is what the ExtentHeight >
         // ViewportHeight part of the next check needs.
         for (var i = 0; i < 140; i++) R.Server.AddLog("INSTALL", $"설치 진행 확인 {i:000} · 한국어 출력");
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
         Check(LogOutput().ExtentHeight > LogOutput().ViewportHeight && AtLogBottom(), "Console scrolls to the latest line after layout", checks);
         R.Server.AddLog("INSTALL", "설치 확인 완료 · 최신 로그");
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
         Check(AtLogBottom() && LogOutput().Text.EndsWith("설치 확인 완료 · 최신 로그"), "Incoming Korean log remains visible at the bottom", checks);
         SaveCapture(Path.Combine(directory, "console-follow.png"), 1366, 768);
         // With follow off and the view scrolled to the top, a new log must leave VerticalOffset
         // under one pixel, which means the reader's position stays at the top.
         FollowLogs().IsChecked = false;
         LogOutput().ScrollToHome();
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
         R.Server.AddLog("INSTALL", "자동 추적 일시 중지 확인");
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
         Check(LogOutput().VerticalOffset < 1, "Disabling follow preserves reading position when logs arrive", checks);
         FollowLogs().IsChecked = true;
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
         Check(AtLogBottom(), "Enabling follow immediately returns to the newest log", checks);
         // Leaving the console, reloading the draft and coming back reproduces a profile reload;
         // follow must still be on afterwards.
         Navigate("dashboard");
         LoadDraft();
         Navigate("console");
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
         Check(FollowLogs().IsChecked == true && AtLogBottom(), "Profile reload and console reopening keep automatic follow enabled", checks);
         Navigate("dashboard");
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
         Check(LogOutput().Text.Contains("한국어 출력") && AtLogBottom(), "Dashboard terminal shares live logs and follows the newest line", checks);
         // No join code exists yet, so the dashboard's copy button must be disabled.
         Check(!Descendants<Button>(PageHost).Single(b => AutomationProperties.GetAutomationId(b) == "dashboard-copy-code").IsEnabled, "Dashboard invite copy is disabled before a real join code", checks);
@@ -111,16 +111,16 @@ public partial class MainWindow
         // Focus is first moved to the console so the toggle starts unfocused, and the thumb's
         // resting position is measured relative to its track before the toggle takes focus.
         LogOutput().Focus();
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
         var thumb = (System.Windows.Shapes.Ellipse)follow.Template.FindName("Thumb", follow);
         var track = (Border)follow.Template.FindName("Track", follow);
         var initialPosition = thumb.TranslatePoint(default, track);
         follow.Focus();
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
         Check(follow.IsKeyboardFocused && thumb.ActualWidth == 16 && thumb.ActualHeight == 16 && thumb.TranslatePoint(default, track) == initialPosition, "Focused toggle keeps thumb size and position unchanged", checks);
         SaveCapture(Path.Combine(directory, "toggle-focused-on.png"), 1366, 768);
         follow.IsChecked = false;
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
         var offPosition = thumb.TranslatePoint(default, track);
         // A 16x16 thumb at offset (3,3) means the OFF thumb stays round and sits 3 pixels inside
         // the track's top-left corner.
@@ -128,12 +128,12 @@ public partial class MainWindow
         SaveCapture(Path.Combine(directory, "toggle-focused-off.png"), 1366, 768);
         follow.IsChecked = true;
         LogOutput().Focus();
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
         SaveCapture(Path.Combine(directory, "dashboard-terminal.png"), 1672, 941);
         SaveCapture(Path.Combine(directory, "dashboard-terminal-1366x768.png"), 1366, 768);
         // Clears the test lines so they do not appear in later captures.
         R.Server.ClearLogs();
-        await RefreshLiveAndStablizeAsync();
+        await RefreshLiveAndStabilizeAsync();
     }
 
     /// <summary>
