@@ -12,16 +12,14 @@ using System.Windows.Media;
 
 namespace AlroMex.ValheimLauncher;
 
-public partial class App : global::System.Windows.Application {
+public partial class App : Application {
     Mutex? instance;
-    async void OnStartup(object? sender, global::System.Windows.StartupEventArgs e) {
+    async void OnStartup(object? sender, StartupEventArgs e) {
         if (e.Args.Length > 0 && e.Args[0] == "--signal-stop") {
-            int processId;
-            long startUtcTicks;
             // Needs exactly a process id and start ticks; a parse failure short-circuits, so
             // SignalStop is skipped and the exit code is 1.
-            bool ok = e.Args.Length == 3 && Int32.TryParse(e.Args[1], out processId) &&
-                Int64.TryParse(e.Args[2], out startUtcTicks) &&
+            bool ok = e.Args.Length == 3 && Int32.TryParse(e.Args[1], out var processId) &&
+                Int64.TryParse(e.Args[2], out var startUtcTicks) &&
                 Core.ProcessTools.SignalStop(processId, startUtcTicks);
             Shutdown(ok ? 0 : 1);
             return;
@@ -57,7 +55,7 @@ public partial class App : global::System.Windows.Application {
         MainWindow window;
         try {
             // For example, the argument out becomes the absolute path of out/capture-data.
-            string? reviewData = liveCapture ? global::System.IO.Path.GetFullPath(global::System.IO.Path.Combine(e.Args[1], "capture-data")) : null;
+            string? reviewData = liveCapture ? Path.GetFullPath(Path.Combine(e.Args[1], "capture-data")) : null;
             window = new MainWindow(reviewCapture, reviewData);
         } catch (Exception ex) {
             System.Windows.MessageBox.Show("구동기를 열지 못했습니다. 기존 설정 파일은 보존됩니다.\n\n" + ex.Message, "TalsaNex");

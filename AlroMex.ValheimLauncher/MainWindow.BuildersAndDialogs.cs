@@ -115,9 +115,9 @@ public partial class MainWindow : Window
     UIElement Dashboard() {
         PageMeta($"{state.CurrentWorld} · {(state.Flag("crossplay")?"코드 접속 기본 · 포트포워딩 불필요":"Steam 직접 접속 · 고급 설정 사용 중")} · 샘플 데이터",
             Btn("프로필 전환",()=>Navigate("worlds")), Btn("설정 저장",SaveSettings,"Primary","save-settings"));
-        var statusText=T(state.Running==true?"온라인":"서버 대기 중",25,state.Running==true?"#376B50":"#7A8578",true);
-        var top=Box(Columns(Stack(T("SERVER STATUS",10,"#869583",false),Gap(5),statusText),Stack(Badge("DEMO",false),Gap(6),T(state.Running==true?"●  정상 실행 예시":"○  시작할 준비 완료",11,"#668360",false)),1.9,1),state.Running==true?"#EEF5E7":"#EFF1EA",17);
-        var body=Stack(top,Gap(2),Pair("업타임",state.Running==true?"02:14:38":"—"),Pair("접속 플레이어",$"{OnlinePlayers} / 10"),Pair("현재 월드",state.CurrentWorld),Line(),
+        var statusText=T(state.Running?"온라인":"서버 대기 중",25,state.Running?"#376B50":"#7A8578",true);
+        var top=Box(Columns(Stack(T("SERVER STATUS",10,"#869583",false),Gap(5),statusText),Stack(Badge("DEMO",false),Gap(6),T(state.Running?"●  정상 실행 예시":"○  시작할 준비 완료",11,"#668360",false)),1.9,1),state.Running?"#EEF5E7":"#EFF1EA",17);
+        var body=Stack(top,Gap(2),Pair("업타임",state.Running?"02:14:38":"—"),Pair("접속 플레이어",$"{OnlinePlayers} / 10"),Pair("현재 월드",state.CurrentWorld),Line(),
             Columns(Stack(T("친구에게 전달할 코드  ·  샘플",10,"#8A9388",false),Gap(4),JoinCodeText(19)),Btn(state.Flag("crossplay")?"코드 · 초대 안내":"직접 접속 안내",ShowJoinInfo,null,"join-info"),1,1));
         var left=Card("서버 상태","WORLD CONNECTION  /  샘플 수치",body,"\uE968");
         var right=Card("주요 환경 설정","자주 사용하는 설정 · 실제 구현 시 재시작 후 적용",Matrix(2,Field("서버 이름","name"),Field("월드 이름","world"),
@@ -126,9 +126,9 @@ public partial class MainWindow : Window
         // Enabled states mirror Running: start works only when stopped, and stop and restart only
         // when running. They are fixed when the page is built, which is why Confirm rebuilds the
         // page after a change.
-        var start=Btn("▷  서버 시작",StartServer,"Primary","server-start"); start.IsEnabled=state.Running!=true;
-        var stop=Btn("□  서버 중지",StopServer,"Danger","server-stop"); stop.IsEnabled=state.Running==true;
-        var restart=Btn("↻  재시작",RestartServer,null,"server-restart"); restart.IsEnabled=state.Running==true;
+        var start=Btn("▷  서버 시작",StartServer,"Primary","server-start"); start.IsEnabled=!state.Running;
+        var stop=Btn("□  서버 중지",StopServer,"Danger","server-stop"); stop.IsEnabled=state.Running;
+        var restart=Btn("↻  재시작",RestartServer,null,"server-restart"); restart.IsEnabled=state.Running;
         var actions=Card("빠른 작업","한 번의 클릭으로 다음 작업으로 이동합니다.",Stack(Matrix(3,start,stop,restart,
             Btn("↓  서버 설치",()=>Navigate("install"),null,"open-install"),Btn("▣  월드 백업",CreateBackup),Btn("▤  콘솔 열기",()=>Navigate("console"))),
             Columns(Btn("게임 폴더 열기",()=>Preview("게임 폴더",state.Get("install","")),null),

@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         control.PreviewMouseDown += (_, e) => { if (StopEditIfRunning()) e.Handled = true; };
         // Tab and Escape pass so focus can still move, and Ctrl+A and Ctrl+C pass so text can be
         // selected and copied. The modifier test needs Control alone, so Ctrl+Shift+A is blocked.
-        control.PreviewKeyDown += (_, e) => { var ctrl = (e.Key == Key.Tab || e.Key == Key.Escape || ((System.Windows.Input.Keyboard.Modifiers == ModifierKeys.Control) && (e.Key == Key.A || e.Key == Key.C))); if (!ctrl && StopEditIfRunning()) e.Handled = true; };
+        control.PreviewKeyDown += (_, e) => { var allowed = (e.Key == Key.Tab || e.Key == Key.Escape || ((Keyboard.Modifiers == ModifierKeys.Control) && (e.Key == Key.A || e.Key == Key.C))); if (!allowed && StopEditIfRunning()) e.Handled = true; };
         control.PreviewTextInput += (_, e) => { if (StopEditIfRunning()) e.Handled = true; };
         // For combo boxes the mouse wheel would change the selection, so it is guarded too.
         if (control is ComboBox) control.PreviewMouseWheel += (_, e) => { if (StopEditIfRunning()) e.Handled = true; };

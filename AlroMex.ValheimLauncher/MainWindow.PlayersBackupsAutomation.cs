@@ -35,14 +35,14 @@ public partial class MainWindow : Window
         var searchBox = Input("playerSearch"); searchBox.Width = 250;
         // Keys the entries by Id, so each Id may appear only once, because ToDictionary throws on
         // a duplicate key.
-        var profiles = R.Permissions.List(R.Profile).ToDictionary(p => p.Id);
+        var entries = R.Permissions.List(R.Profile).ToDictionary(p => p.Id);
         // Strips the seven-character "player:" prefix, so "player:Steam_1" gives "Steam_1". TryAdd
         // keeps any existing list entry and adds a no-permission entry only for players who have a
         // name but are on no list.
-        foreach (var id in R.Profile.Values.Keys.Where(k => k.StartsWith("player:")).Select(k => k[7..])) profiles.TryAdd(id, new PermissionEntry(id, false, false, false));
+        foreach (var id in R.Profile.Values.Keys.Where(k => k.StartsWith("player:")).Select(k => k[7..])) entries.TryAdd(id, new PermissionEntry(id, false, false, false));
         // Searches the Id joined with the display name, ignoring case. A filter value other than
         // the four labels matches nobody.
-        var filtered = profiles.Values.Where(e => (e.Id + R.Profile.Get("player:" + e.Id)).Contains(state.Get("playerSearch"), StringComparison.OrdinalIgnoreCase)
+        var filtered = entries.Values.Where(e => (e.Id + R.Profile.Get("player:" + e.Id)).Contains(state.Get("playerSearch"), StringComparison.OrdinalIgnoreCase)
             && (state.PlayerFilter == "전체" || (state.PlayerFilter == "관리자" && e.Admin) || (state.PlayerFilter == "허용 목록" && e.Permitted) || (state.PlayerFilter == "차단" && e.Banned))).ToArray();
         // Marks the active filter with the Primary style. Clicking a filter only sets it, and the
         // default refresh in UiAsync rebuilds the page with the new filter.

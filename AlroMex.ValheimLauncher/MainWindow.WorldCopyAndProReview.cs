@@ -21,7 +21,7 @@ using System.Windows.Threading;
 using AlroMex.ValheimLauncher.Core;
 using AlroMex.ValheimLauncher.Models;
 namespace AlroMex.ValheimLauncher;
-public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector
+public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector
 {
     private sealed partial class WorldActions
     {
@@ -58,10 +58,9 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             // These keys keep the new profile's own entries rather than sharing the source's paths
             // and id. Each key must exist in the created profile, because the dictionary indexer
             // throws on a missing key.
-            string[] array = new string[4] { "savedir", "logFile", "backupPath", "instanceid" };
-            foreach (string text in array)
+            foreach (string key in new[] { "savedir", "logFile", "backupPath", "instanceid" })
             {
-                profile.Values[text] = values[text];
+                profile.Values[key] = values[key];
             }
             // The copy always selects the duplicated world, whatever world the source profile had
             // chosen.
@@ -118,7 +117,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
         review.cancelled = null;
         // The dialog handler is scheduled before the click that opens the window. Awaiting it
         // after the click waits until the handler has finished.
-        System.Windows.Threading.DispatcherOperation dispatcherOperation = ReviewDialog<ProActivationWindow>(review.Cancel);
+        DispatcherOperation dispatcherOperation = ReviewDialog<ProActivationWindow>(review.Cancel);
         ClickReview("pro-activate");
         await dispatcherOperation;
         Check(!state.ProActive && review.cancelled?.ActivationKey.Length == 0, "Cancelling activation preserves inactive state and clears input", review.checks);

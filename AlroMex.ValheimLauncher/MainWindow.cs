@@ -208,10 +208,10 @@ public partial class MainWindow : Window
             // The expression `bar.Visibility == Visibility.Visible == progress` groups left to
             // right, comparing "bar visible" with the expected flag. The icon tag must start with
             // the expected state plus a colon.
-            Check(icon.Source is DrawingImage && ((FrameworkElement)icon).Tag?.ToString()?.StartsWith(expected + ":") == true && heading.Text == title && bar.Visibility == Visibility.Visible == progress, "Status vector icon switches in place: " + label, checks);
+            Check(icon.Source is DrawingImage && icon.Tag?.ToString()?.StartsWith(expected + ":") == true && heading.Text == title && bar.Visibility == Visibility.Visible == progress, "Status vector icon switches in place: " + label, checks);
             // A ScrollableHeight under 1 means the dashboard fits without scrolling at the current
             // size.
-            Check(PageScroller.ScrollableHeight < 1 && ((FrameworkElement)icon).ActualWidth == 40 && AutomationProperties.GetName(icon).Contains(title), "Status layout fits with accessible state: " + label, checks);
+            Check(PageScroller.ScrollableHeight < 1 && icon.ActualWidth == 40 && AutomationProperties.GetName(icon).Contains(title), "Status layout fits with accessible state: " + label, checks);
             // Only four representative states are saved, each at the review size and at 1366×768.
             if (label is "running" or "installing" or "stopped" or "error") { SaveCapture(System.IO.Path.Combine(directory, "status-" + label + ".png"), 1672, 941); SaveCapture(System.IO.Path.Combine(directory, "status-" + label + "-1366x768.png"), 1366, 768); }
         }
@@ -263,7 +263,7 @@ public partial class MainWindow : Window
         var panel = Stack(T(state.Flag("crossplay") ? "코드 접속 · 기본" : "Steam 직접 접속 · 고급", 21, "#3C5C46", true), Gap(12), Info(state.Flag("crossplay") ? "크로스플레이를 켠 상태로 시작합니다. 공유기 포트포워딩 없이 코드를 전달해 친구를 초대하세요." : "현재 고급 설정에서 Steam 직접 접속을 선택했습니다. 기본 코드 접속으로 변경할 수 있습니다.", !state.Flag("crossplay")), Gap(12), T("설치 완료 → 대시보드에서 서버 시작 → 코드 확인 → 친구에게 전달", 13, "#5D7768"), Gap(12), T("현재는 목업 설치만 완료됩니다. 실제 다운로드와 코드 발급은 다음 단계에서 연결합니다.", 12, "#7B867D"));
         // The switch button appears only in direct mode. It stops the demo, turns crossplay on and
         // redraws step 2, which then shows the code heading.
-        if (!state.Flag("crossplay")) { ((Panel)panel).Children.Add(Gap(12)); ((Panel)panel).Children.Add(Btn("기본 코드 접속으로 변경", () => { state.Running = false; state.Flags["crossplay"] = true; SetupWizard(2); }, "Primary", "wizard-code")); }
+        if (!state.Flag("crossplay")) { panel.Children.Add(Gap(12)); panel.Children.Add(Btn("기본 코드 접속으로 변경", () => { state.Running = false; state.Flags["crossplay"] = true; SetupWizard(2); }, "Primary", "wizard-code")); }
         return panel;
     }
     FrameworkElement PasswordField()
