@@ -361,7 +361,7 @@ public sealed class LauncherRuntime : IAsyncDisposable
     {
         if (!LicenseActive) return;
         // The lock is held only while the due schedule is picked, then released so ExecuteAsync
-        // can take it. This leaves a gap that line 311 rechecks.
+        // can take it. This leaves a gap that the recheck inside the action covers.
         if (!operation.Wait(0)) return;
         Guid profileId;
         ScheduledOperation? due;

@@ -126,8 +126,7 @@ public sealed class ModService(Action? authorize = null)
                     }
                 }
                 if (package.Enabled) { results.Add(new(package.Name, true, "이미 설치되어 켜져 있습니다.")); continue; }
-                ModPackage candidate = package;
-                if (pending.All(p => p.Id != candidate.Id)) { pending.Add(candidate); }
+                if (pending.All(p => p.Id != package.Id)) { pending.Add(package); }
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException or System.Text.Json.JsonException)
             { results.Add(new(Path.GetFileName(file), false, ex.Message)); }

@@ -18,33 +18,33 @@ internal static class ModValidation
    relative.StartsWith("README",StringComparison.OrdinalIgnoreCase)||relative.StartsWith("CHANGELOG",StringComparison.OrdinalIgnoreCase)||relative.StartsWith("LICENSE",StringComparison.OrdinalIgnoreCase));
  public static IEnumerable<(string Source,string Target)> MapPackage(string extracted,Guid id)
  {
-  var files=SafeFiles.Files(extracted).Select(f=>(f,Path.GetRelativePath(extracted,f).Replace('\\','/'))).ToArray();
+  var files=SafeFiles.Files(extracted).Select(f=>(Source:f,Relative:Path.GetRelativePath(extracted,f).Replace('\\','/'))).ToArray();
   // Each root is the prefix before the first "BepInEx/", so "pkg/BepInEx/plugins/a.dll" gives root
   // "pkg/"; an archive with BepInEx at its top gives the empty root.
-  var roots=files.Where(f=>f.Item2.StartsWith("BepInEx/",StringComparison.OrdinalIgnoreCase)||f.Item2.Contains("/BepInEx/",StringComparison.OrdinalIgnoreCase)).Select(f=>f.Item2[..f.Item2.IndexOf("BepInEx/",StringComparison.OrdinalIgnoreCase)]).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+  var roots=files.Where(f=>f.Relative.StartsWith("BepInEx/",StringComparison.OrdinalIgnoreCase)||f.Relative.Contains("/BepInEx/",StringComparison.OrdinalIgnoreCase)).Select(f=>f.Relative[..f.Relative.IndexOf("BepInEx/",StringComparison.OrdinalIgnoreCase)]).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
   if(roots.Length>1) throw new InvalidDataException("여러 BepInEx 루트가 있는 ZIP입니다. 패키지를 나누어 추가하세요.");
   foreach(var file in files)
   {
-   if(Documentation(file.Item2)) continue;
+   if(Documentation(file.Relative)) continue;
    if(roots.Length==0)
    {
     // Loader files outside a BepInEx tree mean an incomplete loader package, so registration stops
     // rather than installing only plugin files.
-    if(Path.GetFileName(file.Item1).Equals("winhttp.dll",StringComparison.OrdinalIgnoreCase)||Path.GetFileName(file.Item1).StartsWith("doorstop_config",StringComparison.OrdinalIgnoreCase))
+    if(Path.GetFileName(file.Source).Equals("winhttp.dll",StringComparison.OrdinalIgnoreCase)||Path.GetFileName(file.Source).StartsWith("doorstop_config",StringComparison.OrdinalIgnoreCase))
      throw new InvalidDataException("로더 ZIP에 BepInEx 폴더가 없습니다. 완전한 Windows 패키지를 선택하세요.");
     // With no BepInEx folder, files are treated as plugin content and placed under a per-package
     // folder named by the id, so two packages cannot overwrite each other.
-    yield return (file.Item1,$"BepInEx/plugins/{id:N}/{file.Item2}"); continue;
+    yield return (file.Source,$"BepInEx/plugins/{id:N}/{file.Relative}"); continue;
    }
-   if(!file.Item2.StartsWith(roots[0],StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("BepInEx 루트 밖에 부속 파일이 있습니다. 서버용 폴더 구조를 확인하세요: "+file.Item2);
-   var rel=file.Item2[roots[0].Length..];
+   if(!file.Relative.StartsWith(roots[0],StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("BepInEx 루트 밖에 부속 파일이 있습니다. 서버용 폴더 구조를 확인하세요: "+file.Relative);
+   var rel=file.Relative[roots[0].Length..];
    if(Documentation(rel)) continue;
    var first=rel.Split('/')[0];
    // Only known loader entries may sit beside BepInEx; any other file aborts the whole package
    // instead of being silently skipped.
    if(!new[]{"BepInEx","unstripped_corlib","doorstop_libs","winhttp.dll","version.dll","doorstop_config.ini",".doorstop_version","start_game_bepinex.sh","start_server_bepinex.sh"}.Contains(first,StringComparer.OrdinalIgnoreCase))
     throw new InvalidDataException("설치 위치가 불명확한 부속 파일입니다. 파일을 생략하지 않고 등록을 중단했습니다: "+rel);
-   yield return (file.Item1,rel);
+   yield return (file.Source,rel);
   }
  }
  public static bool HasLoader(string install,string? overlay=null)
@@ -105,7 +105,7 @@ internal static class ModValidation
   bool replacementLoader=replacement?.IsLoader==true;
   if(loader&&enabled.Length>0&&!replacementLoader)throw new InvalidOperationException("다른 모드가 사용 중입니다. 플러그인을 먼저 해제하거나 바닐라로 전환하세요.");
   // A replacement that still satisfies a dependency lets the candidate go.
-  var depCheck=enabled.FirstOrDefault(p=>p.Dependencies.Any(d=>Satisfies(candidate,d)&&(replacement==null||!Satisfies(replacement,d))));
-  if(depCheck!=null)throw new InvalidOperationException(depCheck.Name+" 모드가 이 패키지에 의존합니다. 해당 모드를 먼저 해제하거나 필요한 버전을 유지하세요.");
+  var dependent=enabled.FirstOrDefault(p=>p.Dependencies.Any(d=>Satisfies(candidate,d)&&(replacement==null||!Satisfies(replacement,d))));
+  if(dependent!=null)throw new InvalidOperationException(dependent.Name+" 모드가 이 패키지에 의존합니다. 해당 모드를 먼저 해제하거나 필요한 버전을 유지하세요.");
  }
 }

@@ -18,10 +18,8 @@ public sealed class SteamInstaller(string root, HttpClient http)
     public const string AppId = "896660";
     public static readonly Uri DownloadUri = new("https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip");
     private readonly SemaphoreSlim gate = new(1, 1);
-    private string Root { get => root; set => root = value; }
-    private HttpClient Http { get => http; set => http = value; }
 
-    public string SteamDirectory => Path.Combine(Root, "steamcmd");
+    public string SteamDirectory => Path.Combine(root, "steamcmd");
     public string Executable => Path.Combine(SteamDirectory, "steamcmd.exe");
 
     public async Task EnsureAsync(Action<string> log, CancellationToken ct)
@@ -36,7 +34,7 @@ public sealed class SteamInstaller(string root, HttpClient http)
         log("Valve SteamCMD 다운로드 중");
         // ResponseHeadersRead streams the body, so progress can be reported before the whole
         // archive has arrived.
-        using (var response = await Http.GetAsync(DownloadUri, HttpCompletionOption.ResponseHeadersRead, ct))
+        using (var response = await http.GetAsync(DownloadUri, HttpCompletionOption.ResponseHeadersRead, ct))
         {
             response.EnsureSuccessStatusCode();
             await using var output = new FileStream(zip, FileMode.Create, FileAccess.Write, FileShare.None);
@@ -156,7 +154,7 @@ public sealed class SteamInstaller(string root, HttpClient http)
     public static string InstalledBuild(string directory)
     {
         // The manifest is looked for under steamapps first, then in the install root.
-        var manifest = new[] { Path.Combine(directory, "steamapps", "appmanifest_896660.acf"), Path.Combine(directory, "appmanifest_896660.acf") }.FirstOrDefault(File.Exists);
+        var manifest = new[] { Path.Combine(directory, "steamapps", $"appmanifest_{AppId}.acf"), Path.Combine(directory, $"appmanifest_{AppId}.acf") }.FirstOrDefault(File.Exists);
         if (manifest is null)
             return "확인되지 않음";
         // Uses the first buildid in the manifest. If there is no manifest or no match, the method
@@ -167,11 +165,11 @@ public sealed class SteamInstaller(string root, HttpClient http)
 
     public IReadOnlyList<ServerInstallationSnapshot> Snapshots(ServerProfile profile)
     {
-        var root = Path.Combine(Root, "server-snapshots");
-        if (!Directory.Exists(root))
+        var snapshotRoot = Path.Combine(root, "server-snapshots");
+        if (!Directory.Exists(snapshotRoot))
             return [];
         var result = new List<ServerInstallationSnapshot>();
-        foreach (var directory in Directory.EnumerateDirectories(root))
+        foreach (var directory in Directory.EnumerateDirectories(snapshotRoot))
         {
             var metadata = SafeFiles.Child(directory, "t2-snapshot.json");
             if (!File.Exists(metadata))
