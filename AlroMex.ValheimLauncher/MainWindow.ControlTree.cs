@@ -154,7 +154,7 @@ public partial class MainWindow : Window
         PageHost.Content = LiveModifiers(); PageModeLabel.Text = "UI CHECK";
         UpdateLayout();
         Check(Descendants<ComboBox>(PageHost).Count() == 6 && Descendants<CheckBox>(PageHost).Count() == 5, "World UI: seven presets, five modifier selectors and five rules including fire", checks);
-        Check(((CollectionView)FindControl<ComboBox>("field-preset").Items).Count == 7 && FindControl<Expander>("advanced-world-options").IsExpanded, "World UI: advanced settings start expanded", checks);
+        Check(FindControl<ComboBox>("field-preset").Items.Count == 7 && FindControl<Expander>("advanced-world-options").IsExpanded, "World UI: advanced settings start expanded", checks);
         // Each capture uses an explicit pixel size; the 1366x768 shot checks that the expanded
         // section still fits a smaller window.
         SaveCapture(Path.Combine(directory, "world-options.png"), 1672, 941);
